@@ -1,0 +1,108 @@
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Animation;
+using Microsoft.UI.Xaml.Media.Imaging;
+using System;
+using System.Runtime.InteropServices;
+using Windows.Media.Playback;
+
+namespace SoundyNative;
+
+public sealed partial class MainWindow : Window
+{
+    private readonly ViewModels.MainViewModel _vm;
+    private Views.HomePage? _homePage;
+    private InputNonClientPointerSource? _nonClientInputSrc;
+    private bool _isUserSeeking;
+    private bool _isUpdatingProgressFromAudio;
+    private bool _isUpdatingVolume;
+    private bool _isLoadingComplete;
+    private bool _isCenterHovered;
+    private Models.PublicUser? _publicProfileUser;
+    private DispatcherTimer? _waitingDotsTimer;
+    private double _waitingDotsPhase;
+    private bool _isLyricsOpen;
+    private Services.LyricsResult? _currentLyrics;
+    private Controls.LyricsPresenter? _fsLyrics;
+    private Controls.LyricsPresenter? _inWindowLyrics;
+    private string? _lastLyricsTrackId;
+    private bool _isInWindowLyricsOpen;
+    private bool _isChatDrawerOpen;
+    private string? _activeDmPeerId;
+    private string? _activeDmPeerName;
+    private Models.Track? _chatAttachedTrack;
+    private string? _editingNotificationId;
+    private DispatcherQueueTimer? _listenRoomTimer;
+    private string? _listenRoomCode;
+    private bool _listenRoomIsHost;
+    private bool _listenRoomPollBusy;
+    private bool _listenRoomApplyingRemoteState;
+    private string? _listenRoomLastTrackKey;
+    private string? _listenRoomQueueSignature;
+    private bool _listenRoomQueueSyncing;
+    private Storyboard? _bufferingStoryboard;
+    private BitmapImage? _placeholderBlur;
+    private bool _navigatingHistory;
+    private Button? _activeSideBtn;
+    private string? _lastTopNavSelection;
+    private DispatcherTimer? _heartPulseTimer;
+    private DispatcherTimer? _folderBounceTimer;
+    private DispatcherTimer? _fsAmbientTimer;
+    private double _fsAmbientPhase;
+    private Storyboard? _fsAnimStoryboard;
+    private bool _playerEqBuilt;
+    private bool _playerEqSuppress;
+    private bool _onbRegister;
+    private bool _onbBusy;
+    private DispatcherTimer? _onbWelcomeTimer;
+    private const double LyricsShiftX = 334d;
+    private Storyboard? _centerSlideSb;
+    private bool _isVolumeHovered;
+    private bool _isVolumeSliderDragging;
+    private DispatcherTimer? _volumeHideTimer;
+    private WebView2? _introWebView;
+    private DispatcherTimer? _entranceTimer;
+    private DateTime _helloStartTime;
+    private DateTime _entranceStartTime;
+    private bool _helloDismissed;
+    private bool _isEntering;
+    private DispatcherTimer? _standByIdleTimer;
+    private DispatcherTimer? _standByClockTimer;
+    private DispatcherTimer? _standByIntroPollTimer;
+    private DispatcherTimer? _standByIntroFallbackTimer;
+    private DispatcherTimer? _standByContentSafetyTimer;
+    private MediaPlayer? _standByIntroPlayer;
+    private Storyboard? _standByIntroEntranceStoryboard;
+    private Storyboard? _standByMotionStoryboard;
+    private Storyboard? _standByTransitionStoryboard;
+    private Storyboard? _standByContentStoryboard;
+    private Storyboard? _standByParticlesStoryboard;
+    private Windows.Foundation.Point _lastStandByPointerPos;
+    private bool _standByPointerPositionInitialized;
+    private bool _isStandByActive;
+    private bool _standByIntroSwellShown;
+    private bool _standByContentRevealed;
+    private bool _standByCursorHidden;
+    private nint _standByPreviousCursor;
+    private Models.UserAccount? _adminSelectedUser;
+    private Models.ArtistPageData? _artistPage;
+    private int _artistLoadGeneration;
+    private bool _isLoadingArtistPage;
+    private bool _isRenderingArtistReleases;
+    private int _artistReleaseColumns;
+    private Storyboard? _artistPageTransition;
+    private Storyboard? _artistPageExit;
+    private int _artistTransitionVersion;
+    private MediaPlayer? _artistAvatarVideoPlayer;
+    private Models.Track? _selectedBrowserAlbum;
+    private bool _adminListHooked;
+    private DispatcherTimer? _toastDismissTimer;
+
+    [DllImport("user32.dll", EntryPoint = "SetCursor", ExactSpelling = true)]
+    private static extern nint SetNativeCursor(nint cursor);
+
+    [DllImport("user32.dll", EntryPoint = "LoadCursorW", ExactSpelling = true)]
+    private static extern nint LoadNativeCursor(nint instance, nint cursorName);
+}

@@ -1,0 +1,17 @@
+namespace SoundyNative.Services;
+
+public enum AuthResult
+{
+    Ok,
+    UserNotFound,
+    WrongPassword,
+    AlreadyExists,
+    InvalidEmail,
+    WeakPassword,
+    Banned,
+    RateLimited,
+    InvalidCode,
+    CodeExpired,
+    Network,
+    Unknown,
+}
