@@ -7,22 +7,15 @@ using Windows.UI;
 
 namespace SoundyNative.Models;
 
-public class Track
+public partial class Track
 {
-    [JsonPropertyName("id")] public string? Id { get; set; }
-    [JsonPropertyName("title")] public string? Title { get; set; }
-    [JsonPropertyName("artist")] public string? Artist { get; set; }
     [JsonPropertyName("subtitle")] public string? Subtitle { get; set; }
-    [JsonPropertyName("album")] public string? Album { get; set; }
     [JsonPropertyName("cover")] public string? Cover { get; set; }
-    [JsonPropertyName("coverUrl")] public string? CoverUrl { get; set; }
     [JsonPropertyName("thumbnail")] public string? Thumbnail { get; set; }
-    [JsonPropertyName("source")] public string? Source { get; set; }
     [JsonPropertyName("sourceLabel")] public string? SourceLabel { get; set; }
     [JsonPropertyName("isSoundy")] public bool IsSoundy { get; set; }
     [JsonPropertyName("downloadUrl")] public string? DownloadUrl { get; set; }
     [JsonPropertyName("streamUrl")] public string? StreamUrl { get; set; }
-    [JsonPropertyName("audioUrl")] public string? AudioUrl { get; set; }
     [JsonPropertyName("playbackUrl")] public string? PlaybackUrl { get; set; }
     [JsonPropertyName("url")] public string? Url { get; set; }
     [JsonPropertyName("track_url")] public string? TrackUrlSnake { get; set; }
@@ -239,6 +232,17 @@ public class UserAccount
     [JsonPropertyName("banReason")] public string? BanReason { get; set; }
     [JsonPropertyName("permissions")] public List<string>? Permissions { get; set; }
     [JsonPropertyName("status")] public string? Status { get; set; }
+    [JsonIgnore] public string Id { get => IdSnake ?? string.Empty; set => IdSnake = value; }
+    [JsonPropertyName("badges")] public List<string> Badges { get; set; } = [];
+    [JsonPropertyName("grantedBadges")] public List<string> GrantedBadges { get; set; } = [];
+    [JsonPropertyName("bio")] public string Bio { get; set; } = string.Empty;
+    [JsonPropertyName("avatarUrl")] public string AvatarUrl { get; set; } = string.Empty;
+    [JsonPropertyName("bannerUrl")] public string BannerUrl { get; set; } = string.Empty;
+    [JsonPropertyName("avatarFrame")] public string AvatarFrame { get; set; } = "none";
+    [JsonPropertyName("presence")] public string Presence { get; set; } = "online";
+    [JsonPropertyName("statusText")] public string StatusText { get; set; } = string.Empty;
+    [JsonPropertyName("shareListening")] public bool ShareListening { get; set; } = true;
+    [JsonPropertyName("createdAt")] public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 
     [JsonIgnore] public string PrimaryId => FirstNonEmpty(IdUnderscore, IdSnake, UserId);
     [JsonIgnore] public string DisplayLabel => FirstNonEmpty(DisplayName, Name, UserName, Username) ?? "Unknown";

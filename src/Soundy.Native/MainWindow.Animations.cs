@@ -392,7 +392,7 @@ public sealed partial class MainWindow
         ApplyCoverColor(vibrantColor);
 
         // If not extracted yet, queue async extraction
-        if (!CoverColorService.TryGet(track.CoverUrl, out _))
+        if (!CoverColorAnalyzer.TryGet(track.CoverUrl, out _))
             _ = RefreshCoverColorAsync(track);
 
         // Standby blurred background

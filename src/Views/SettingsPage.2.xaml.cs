@@ -55,7 +55,7 @@ public sealed partial class SettingsPage : Page
             InterfaceDensity = settings.UiDensity,
             TextSize = settings.TextSize,
             BorderRadius = settings.BorderRadius,
-            Animations = settings.SmoothAnimations,
+            Animations = settings.AnimationsEnabled,
             UiSounds = settings.UiSounds,
             BackgroundType = settings.BackgroundType,
             BackgroundIntensity = settings.BackgroundIntensity,
@@ -67,9 +67,9 @@ public sealed partial class SettingsPage : Page
             Theme = settings.Theme,
             Language = settings.Language,
             Autoplay = settings.Autoplay,
-            Crossfade = settings.Crossfade,
-            VolumeNormalize = settings.VolumeNormalize,
-            OutputDevice = settings.OutputDevice
+            Crossfade = settings.CrossfadeSeconds > 0,
+            VolumeNormalize = settings.NormalizeVolume,
+            OutputDevice = settings.OutputDeviceId
         };
 
         settings.CustomStyles.Add(style);

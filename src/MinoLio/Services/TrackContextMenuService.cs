@@ -1,4 +1,4 @@
-namespace MinoLio.Services;
+namespace SoundyNative.Services;
 
 using System.Text.RegularExpressions;
 using Microsoft.UI.Xaml;
@@ -7,9 +7,9 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Text;
-using MinoLio.Controls;
-using MinoLio.Models;
-using MinoLio.ViewModels;
+using SoundyNative.Controls;
+using SoundyNative.Models;
+using SoundyNative.ViewModels;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.System;
@@ -18,7 +18,7 @@ public static class TrackContextMenuService
 {
     private static void OpenArtist(string name)
     {
-        var vm = MinoLio.ViewModels.MainViewModel.Instance;
+        var vm = SoundyNative.ViewModels.MainViewModel.Instance;
         if (vm != null) vm.OpenArtistCard(name);
         else MainWindow.Instance?.ShowArtistCard(name);
     }
@@ -52,12 +52,12 @@ public static class TrackContextMenuService
             .ShowAt(target, new FlyoutShowOptions { Position = position });
     }
 
-    public static PelterexContextMenu CreateMenu(Track track,
+    public static SoundyContextMenu CreateMenu(Track track,
                               Playlist currentPlaylist = null, Action onListChanged = null,
                               XamlRoot xamlRoot = null)
     {
-        var vm = MinoLio.ViewModels.MainViewModel.Instance ?? MainWindow.Instance?.ViewModel;
-        var flyout = new PelterexContextMenu();
+        var vm = SoundyNative.ViewModels.MainViewModel.Instance ?? MainWindow.Instance?.ViewModel;
+        var flyout = new SoundyContextMenu();
         flyout.XamlRoot = xamlRoot;
         bool isCurrent = vm?.CurrentTrack?.Matches(track) == true;
         bool isPlaying = isCurrent && (vm?.IsPlaying ?? false);
@@ -65,7 +65,7 @@ public static class TrackContextMenuService
         bool hasPlaylist = currentPlaylist != null;
         bool isDownloaded = track.IsDownloaded;
 
-        var trackHeader = new PelterexContextMenuItem { HeaderTrack = track };
+        var trackHeader = new SoundyContextMenuItem { HeaderTrack = track };
         var artists = ArtistNames.Split(track.Artist);
         trackHeader.Click += (s, e) => OpenArtist(artists.FirstOrDefault() ?? track.Artist);
         flyout.Items.Add(trackHeader);
@@ -73,7 +73,7 @@ public static class TrackContextMenuService
         var spotifyTrackId = GetSpotifyTrackId(track);
         if (spotifyTrackId != null)
         {
-            var openSpotify = new PelterexContextMenuItem
+            var openSpotify = new SoundyContextMenuItem
             {
                 Text = "Открыть в Spotify",
                 Icon = SourceBadge.CreateMenuIcon("sp")
@@ -100,7 +100,7 @@ public static class TrackContextMenuService
         var tidalTrackId = GetTidalTrackId(track);
         if (tidalTrackId != null)
         {
-            var openTidal = new PelterexContextMenuItem
+            var openTidal = new SoundyContextMenuItem
             {
                 Text = "Открыть в TIDAL",
                 Icon = SourceBadge.CreateMenuIcon("td")
@@ -127,7 +127,7 @@ public static class TrackContextMenuService
         var qobuzTrackId = GetQobuzTrackId(track);
         if (qobuzTrackId != null)
         {
-            var openQobuz = new PelterexContextMenuItem
+            var openQobuz = new SoundyContextMenuItem
             {
                 Text = "Открыть в Qobuz",
                 Icon = SourceBadge.CreateMenuIcon("qb")
@@ -149,10 +149,10 @@ public static class TrackContextMenuService
         }
         if (artists.Count > 1)
         {
-            var artistGroup = new PelterexContextSubMenu { Text = "Перейти к артисту", Icon = MenuIcon(SfSymbol.Person) };
+            var artistGroup = new SoundyContextSubMenu { Text = "Перейти к артисту", Icon = MenuIcon(SfSymbol.Person) };
             foreach (var name in artists)
             {
-                var artistItem = new PelterexContextMenuItem
+                var artistItem = new SoundyContextMenuItem
                 {
                     Text = name,
                     Icon = MenuIcon(SfSymbol.Person)
@@ -164,7 +164,7 @@ public static class TrackContextMenuService
         }
         else if (artists.Count == 1)
         {
-            var artistItem = new PelterexContextMenuItem
+            var artistItem = new SoundyContextMenuItem
             {
                 Text = "Перейти к " + artists[0],
                 Icon = MenuIcon(SfSymbol.Person)
@@ -172,11 +172,11 @@ public static class TrackContextMenuService
             artistItem.Click += (s, e) => OpenArtist(artists[0]);
             flyout.Items.Add(artistItem);
         }
-        flyout.Items.Add(new PelterexContextMenuSeparator());
+        flyout.Items.Add(new SoundyContextMenuSeparator());
 
         if (isLiked)
         {
-            var pinTrack = new PelterexContextMenuItem
+            var pinTrack = new SoundyContextMenuItem
             {
                 Text = "Закрепить трек",
                 Icon = MenuIcon(SfSymbol.SquareStack)
@@ -184,12 +184,12 @@ public static class TrackContextMenuService
             pinTrack.Click += (s, e) => MainWindow.Instance?.ShowNotificationToast("Трек закреплен", track.Title);
             flyout.Items.Add(pinTrack);
             if (hasPlaylist || !isCurrent)
-                flyout.Items.Add(new PelterexContextMenuSeparator());
+                flyout.Items.Add(new SoundyContextMenuSeparator());
         }
         else
         {
             // Not saved yet — primary action is "Add to library".
-            var addSaved = new PelterexContextMenuItem
+            var addSaved = new SoundyContextMenuItem
             {
                 Text = "Добавить в медиатеку",
                 Icon = MenuIcon(SfSymbol.Plus)
@@ -204,7 +204,7 @@ public static class TrackContextMenuService
 
         if (isLiked || isDownloaded)
         {
-            var download = new PelterexContextMenuItem
+            var download = new SoundyContextMenuItem
             {
                 Text = isDownloaded ? "Удалить загрузку" : "Скачать",
                 Icon = MenuIcon(isDownloaded ? SfSymbol.Checkmark : SfSymbol.ArrowDownCircle)
@@ -213,7 +213,7 @@ public static class TrackContextMenuService
             {
                 track.IsDownloaded = !track.IsDownloaded;
                 if (track.IsDownloaded)
-                    _ = MinoLio.Services.LyricsService.PreloadLyricsAsync(track);
+                    _ = SoundyNative.Services.LyricsService.PreloadLyricsAsync(track);
                 MainWindow.Instance?.ShowNotificationToast(track.IsDownloaded ? "Загрузка завершена" : "Загрузка удалена", track.Artist + " - " + track.Title);
                 onListChanged?.Invoke();
             };
@@ -221,8 +221,8 @@ public static class TrackContextMenuService
         }
 
         // Add to playlist submenu — "New Playlist…" + every existing playlist.
-        var addToPl = new PelterexContextSubMenu { Text = "Добавить в плейлист", Icon = MenuIcon(SfSymbol.Plus) };
-        var newPl = new PelterexContextMenuItem { Text = "Новый плейлист…", Icon = MenuIcon(SfSymbol.Plus) };
+        var addToPl = new SoundyContextSubMenu { Text = "Добавить в плейлист", Icon = MenuIcon(SfSymbol.Plus) };
+        var newPl = new SoundyContextMenuItem { Text = "Новый плейлист…", Icon = MenuIcon(SfSymbol.Plus) };
         newPl.Click += async (s, e) =>
         {
             if (xamlRoot == null) xamlRoot = MainWindow.Instance?.Content?.XamlRoot;
@@ -249,11 +249,11 @@ public static class TrackContextMenuService
         addToPl.Items.Add(newPl);
         if (vm != null && vm.MyPlaylists.Count > 0)
         {
-            addToPl.Items.Add(new PelterexContextMenuSeparator());
+            addToPl.Items.Add(new SoundyContextMenuSeparator());
             foreach (var pl in vm.MyPlaylists)
             {
                 var targetPl = pl;
-                var item = new PelterexContextMenuItem { Text = targetPl.Title };
+                var item = new SoundyContextMenuItem { Text = targetPl.Title };
                 item.Click += (s, e) =>
                 {
                     vm.AddTrackToPlaylist(targetPl, track);
@@ -265,10 +265,10 @@ public static class TrackContextMenuService
         }
         flyout.Items.Add(addToPl);
 
-        flyout.Items.Add(new PelterexContextMenuSeparator());
+        flyout.Items.Add(new SoundyContextMenuSeparator());
         if (!isPlaying)
         {
-            var playNext = new PelterexContextMenuItem { Text = "Воспроизвести следующим", Icon = MenuIcon(SfSymbol.Play) };
+            var playNext = new SoundyContextMenuItem { Text = "Воспроизвести следующим", Icon = MenuIcon(SfSymbol.Play) };
             playNext.Click += (s, e) =>
             {
                 if (vm != null)
@@ -282,7 +282,7 @@ public static class TrackContextMenuService
             flyout.Items.Add(playNext);
         }
 
-        var station = new PelterexContextMenuItem { Text = "Создать станцию", Icon = MenuIcon(SfSymbol.Waveform) };
+        var station = new SoundyContextMenuItem { Text = "Создать станцию", Icon = MenuIcon(SfSymbol.Waveform) };
         station.Click += (s, e) =>
         {
             if (vm != null)
@@ -295,7 +295,7 @@ public static class TrackContextMenuService
 
         if (hasPlaylist)
         {
-            var similar = new PelterexContextMenuItem { Text = "Похожие треки", Icon = MenuIcon(SfSymbol.Sparkles) };
+            var similar = new SoundyContextMenuItem { Text = "Похожие треки", Icon = MenuIcon(SfSymbol.Sparkles) };
             similar.Click += async (s, e) =>
             {
                 try
@@ -315,8 +315,8 @@ public static class TrackContextMenuService
             flyout.Items.Add(similar);
         }
 
-        flyout.Items.Add(new PelterexContextMenuSeparator());
-        var saveToggle = new PelterexContextMenuItem
+        flyout.Items.Add(new SoundyContextMenuSeparator());
+        var saveToggle = new SoundyContextMenuItem
         {
             Text = track.IsLiked ? "Убрать из избранного" : "В избранное",
             Icon = MenuIcon(track.IsLiked ? SfSymbol.MusicNoteList : SfSymbol.Heart)
@@ -327,7 +327,7 @@ public static class TrackContextMenuService
             onListChanged?.Invoke();
         };
         flyout.Items.Add(saveToggle);
-        var dislike = new PelterexContextMenuItem { Text = "Не рекомендовать", Icon = MenuIcon(SfSymbol.Xmark) };
+        var dislike = new SoundyContextMenuItem { Text = "Не рекомендовать", Icon = MenuIcon(SfSymbol.Xmark) };
         dislike.Click += (s, e) =>
         {
             try
@@ -340,31 +340,31 @@ public static class TrackContextMenuService
         flyout.Items.Add(dislike);
         if (!isCurrent || hasPlaylist)
         {
-            var properties = new PelterexContextMenuItem { Text = "Свойства трека", Icon = MenuIcon(SfSymbol.Gearshape) };
+            var properties = new SoundyContextMenuItem { Text = "Свойства трека", Icon = MenuIcon(SfSymbol.Gearshape) };
             properties.Click += (s, e) => ShowTrackInfoDialog(track, xamlRoot ?? MainWindow.Instance?.Content?.XamlRoot);
             flyout.Items.Add(properties);
         }
 
-        flyout.Items.Add(new PelterexContextMenuSeparator());
+        flyout.Items.Add(new SoundyContextMenuSeparator());
         if (isCurrent)
         {
-            var goSongView = new PelterexContextMenuItem { Text = "Перейти к текущему треку", Icon = MenuIcon(SfSymbol.ArrowRight) };
+            var goSongView = new SoundyContextMenuItem { Text = "Перейти к текущему треку", Icon = MenuIcon(SfSymbol.ArrowRight) };
             goSongView.Click += (s, e) => MainWindow.Instance?.NavigateTo("Home");
             flyout.Items.Add(goSongView);
         }
         if (!string.IsNullOrWhiteSpace(track.Album))
         {
-            var showAlbum = new PelterexContextMenuItem { Text = "Показать альбом", Icon = MenuIcon(SfSymbol.Folder) };
+            var showAlbum = new SoundyContextMenuItem { Text = "Показать альбом", Icon = MenuIcon(SfSymbol.Folder) };
             showAlbum.Click += (s, e) => MainWindow.Instance?.OpenAlbumView(track.Album, track.Artist, track.CoverUrl);
             flyout.Items.Add(showAlbum);
         }
-        var showInPelterex = new PelterexContextMenuItem { Text = "Показать в Pelterex", Icon = MenuIcon(SfSymbol.MusicMic) };
+        var showInPelterex = new SoundyContextMenuItem { Text = "Показать в Pelterex", Icon = MenuIcon(SfSymbol.MusicMic) };
         showInPelterex.Click += (s, e) => MainWindow.Instance?.NavigateTo("Discover");
         flyout.Items.Add(showInPelterex);
-        var shareGroup = new PelterexContextSubMenu { Text = "Поделиться", Icon = MenuIcon(SfSymbol.Sparkles) };
-        var copyLink = new PelterexContextMenuItem { Text = "Скопировать ссылку" };
+        var shareGroup = new SoundyContextSubMenu { Text = "Поделиться", Icon = MenuIcon(SfSymbol.Sparkles) };
+        var copyLink = new SoundyContextMenuItem { Text = "Скопировать ссылку" };
         copyLink.Click += (s, e) => CopyTextToClipboard(GetTrackShareUrl(track), "Ссылка скопирована");
-        var copyTitle = new PelterexContextMenuItem { Text = "Скопировать название" };
+        var copyTitle = new SoundyContextMenuItem { Text = "Скопировать название" };
         copyTitle.Click += (s, e) => CopyTextToClipboard(track.Artist + " — " + track.Title, "Название скопировано");
         shareGroup.Items.Add(copyLink);
         shareGroup.Items.Add(copyTitle);
@@ -372,9 +372,9 @@ public static class TrackContextMenuService
 
         if (isLiked || hasPlaylist)
         {
-            var copyToSpace = new PelterexContextMenuItem { Text = "Копировать", Icon = MenuIcon(SfSymbol.Folder) };
+            var copyToSpace = new SoundyContextMenuItem { Text = "Копировать", Icon = MenuIcon(SfSymbol.Folder) };
             copyToSpace.Click += (s, e) => CopyTextToClipboard(GetTrackShareUrl(track), "Ссылка скопирована");
-            flyout.Items.Add(new PelterexContextMenuSeparator());
+            flyout.Items.Add(new SoundyContextMenuSeparator());
             flyout.Items.Add(copyToSpace);
         }
 
@@ -383,8 +383,8 @@ public static class TrackContextMenuService
         // a click would mutate state.
         if (hasPlaylist)
         {
-            flyout.Items.Add(new PelterexContextMenuSeparator());
-            var removePl = new PelterexContextMenuItem
+            flyout.Items.Add(new SoundyContextMenuSeparator());
+            var removePl = new SoundyContextMenuItem
             {
                 Text = "Удалить из плейлиста",
                 Icon = MenuIcon(SfSymbol.Trash, danger: true),
@@ -403,8 +403,8 @@ public static class TrackContextMenuService
         }
         else if (isLiked)
         {
-            flyout.Items.Add(new PelterexContextMenuSeparator());
-            var remove = new PelterexContextMenuItem
+            flyout.Items.Add(new SoundyContextMenuSeparator());
+            var remove = new SoundyContextMenuItem
             {
                 Text = "Удалить из медиатеки",
                 Icon = MenuIcon(SfSymbol.Trash, danger: true),
@@ -422,8 +422,8 @@ public static class TrackContextMenuService
             flyout.Items.Add(remove);
         }
 
-        flyout.Items.Add(new PelterexContextMenuSeparator());
-        var download2 = new PelterexContextMenuItem
+        flyout.Items.Add(new SoundyContextMenuSeparator());
+        var download2 = new SoundyContextMenuItem
         {
             Text = "Скачать",
             Icon = MenuIcon(SfSymbol.ArrowDownCircle)

@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Net.NetworkInformation;
 
-namespace MinoLio.Services;
+namespace SoundyNative.Services;
 
 public class ImportPlaylistResult
 {

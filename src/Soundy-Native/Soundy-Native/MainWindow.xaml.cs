@@ -451,14 +451,14 @@ namespace SoundyNative {
         } // End RootGrid_KeyDown
 
         private Windows.UI.Color GetVibrantColorForTrack(Models.Track track) {
-            if (CoverColorService.TryGet(track?.CoverUrl, out var color)) {
+            if (CoverColorAnalyzer.TryGet(track?.CoverUrl, out var color)) {
                 return color;
             }
-            return CoverColorService.Neutral;
+            return CoverColorAnalyzer.Neutral;
         }
 
         private async Task RefreshCoverColorAsync(Models.Track track) {
-            var color = await CoverColorService.GetAsync(track.CoverUrl);
+            var color = await CoverColorAnalyzer.ExtractAsync(track.CoverUrl);
             if (color is null) {
                 return;
             }

@@ -134,6 +134,21 @@ namespace SoundyNative.Controls
                 SfSymbol.PinFill => "pin.fill",
                 SfSymbol.Compass => "safari",
                 SfSymbol.CompassFill => "safari.fill",
+                SfSymbol.Home => "house",
+                SfSymbol.HomeFill => "house.fill",
+                SfSymbol.Discover => "safari",
+                SfSymbol.DiscoverFill => "safari.fill",
+                SfSymbol.Library => "square.stack",
+                SfSymbol.LibraryFill => "square.stack.fill",
+                SfSymbol.HeartFilled => "heart.fill",
+                SfSymbol.Star => "star",
+                SfSymbol.StarFilled => "star.fill",
+                SfSymbol.PlayFilled => "play.fill",
+                SfSymbol.PauseFilled => "pause.fill",
+                SfSymbol.Download => "arrow.down.circle",
+                SfSymbol.ArrowDownCircleFill => "arrow.down.circle.fill",
+                SfSymbol.MusicNoteList => "music.note.list",
+                SfSymbol.SpeakerZzz => "speaker.zzz.fill",
                 _ => "house.fill"
             };
         }

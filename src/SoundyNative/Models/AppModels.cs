@@ -345,7 +345,7 @@ public sealed class PublicUser
         => !string.IsNullOrWhiteSpace(Name) ? Name : (Username.Length > 0 ? Username : "Пользователь");
 }
 
-public class Track : IEquatable<Track>
+public partial class Track : IEquatable<Track>
 {
     public bool Matches(Track? other)
     {

@@ -22,6 +22,16 @@ public static class CoverColorAnalyzer
     /// <summary>Full palette cache so we don't recompute on every track change.</summary>
     private static readonly ConcurrentDictionary<string, CoverPalette> _paletteCache = new();
 
+    /// <summary>Accent used while no cover colour is known.</summary>
+    public static Color Neutral { get; } = Color.FromArgb(255, 255, 255, 255);
+
+    /// <summary>The colour already extracted for <paramref name="source"/>, without decoding anything.</summary>
+    public static bool TryGet(string? source, out Color color)
+    {
+        color = Neutral;
+        return !string.IsNullOrWhiteSpace(source) && _cache.TryGetValue(source, out color);
+    }
+
     /// <summary>
     /// Returns a vibrant saturation-boosted accent colour from the picture at
     /// <paramref name="source"/>, or <c>null</c>.

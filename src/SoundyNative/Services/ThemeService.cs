@@ -141,7 +141,7 @@ namespace SoundyNative.Services
 
             // Ambient or AccentFromAlbum: use the color taken from the current cover
             if (string.Equals(preset, "Ambient", StringComparison.OrdinalIgnoreCase) || SettingsService.Settings.AccentFromAlbum)
-                return _ambientColor ?? CoverColorService.Neutral;
+                return _ambientColor ?? CoverColorAnalyzer.Neutral;
 
             baseColor = ParseHexColor(SettingsService.Settings.AccentColor ?? "#FA2D48", Color.FromArgb(255, 250, 45, 72));
             string intensity = SettingsService.Settings.AccentIntensity ?? "Standard";

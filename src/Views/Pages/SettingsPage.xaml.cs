@@ -147,7 +147,7 @@ namespace SoundyNative.Views
         {
             try
             {
-                UserActivityService.ClearListeningHistory();
+                MainViewModel.Instance.ClearUserHistory();
                 await MainViewModel.Instance.LoadHomeAsync(true);
                 StorageActionStatus.Text = LocalizationService.CurrentLanguage == "EN" ? "Listening history cleared." : "История прослушиваний очищена.";
             }
@@ -164,7 +164,7 @@ namespace SoundyNative.Views
             }
             catch (Exception ex)
             {
-                DebugService.Error("Community link could not be opened: " + ex.Message);
+                App.AppLog("Community link could not be opened: " + ex.Message);
             }
         }
         void ShortcutAction_Click(object sender, RoutedEventArgs e)
