@@ -66,6 +66,9 @@ public partial class App : Microsoft.UI.Xaml.Application, Microsoft.UI.Xaml.Mark
         InitializeComponent();
         
         try { SettingsService.Load(); } catch { }
+        try { SettingsService.Initialize(); } catch { }
+        try { DarkModeHelper.ApplyFromSettings(); } catch { }
+        try { EqualizerService.Initialize(); } catch { }
         try { AuthService.Load(); } catch { }
         try { Services.VkAuthService.Load(); } catch { }
         AuthService.UserChanged += () =>

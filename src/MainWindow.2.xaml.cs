@@ -24,7 +24,6 @@ using Windows.Graphics;
 using Windows.Media.Playback;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
-using SoundyNative.Helpers;
 using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.Controls;

@@ -31,19 +31,6 @@ namespace SoundyNative;
 
 public sealed partial class MainWindow : Window
 {
-    readonly MainViewModel _vm;
-    ArtistPageData _artistPage;
-    int _artistLoadGeneration;
-    bool _isLoadingArtistPage;
-    Storyboard _artistPageTransition, _artistPageExit;
-    int _artistTransitionVersion;
-    bool _artistReleaseNewestFirst = true;
-    string _artistReleaseFilter = "all";
-    string _artistProfileUrl = "";
-    List<ArtistRelease> _currentArtistReleases = new();
-    List<Track> _currentArtistTopTracks = new();
-    string _artistPageFor = "";
-    readonly List<string> _artistTrail = new();
 
     // Keep cover-derived UI highlights in the fullscreen volume readout.
     void ApplyFullscreenVolumeAccent(Color color)

@@ -17,9 +17,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
-using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
-using Microsoft.Graphics.Canvas.Effects;
 using System;
 using System.Linq;
 using System.Numerics;
@@ -131,7 +128,7 @@ namespace SoundyNative
         }
 
         // Helper to animate SolidColorBrush color
-        private void AnimateBrushColor(SolidColorBrush brush, Windows.UI.Color to, int durationMs)
+        private void AnimateBrushColor(DependencyObject brush, Windows.UI.Color to, int durationMs)
         {
             if (brush == null)
                 return;
@@ -420,7 +417,7 @@ namespace SoundyNative
         {
             _ = DispatcherQueue.TryEnqueue(() =>
             {
-                SetLoadingState(percent, status);
+                _ = UpdateIntroProgressAsync(percent, status);
             });
             await Task.Delay(0);
         }

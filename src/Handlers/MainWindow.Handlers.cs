@@ -183,7 +183,7 @@ public sealed partial class MainWindow
 
     private void ArtistPlayAll_Click(object sender, RoutedEventArgs e)
     {
-        PlayArtistList(_currentArtistTopTracks);
+        PlayArtistList(_currentArtistTopTracks, 0);
     }
 
     private void ArtistRadio_Click(object sender, RoutedEventArgs e)

@@ -141,14 +141,14 @@ public partial class Track
     {
         ratio = Math.Max(0, Math.Min(1, ratio));
         byte Blend(byte c) => (byte)Math.Round(c + (255 - c) * ratio);
-        return Color.FromArgb(255, Blend(color.R), Blend(color.G), Blend(color.B));
+        return Windows.UI.Color.FromArgb(255, Blend(color.R), Blend(color.G), Blend(color.B));
     }
 
     private static Color BlendWithBlack(Color color, double ratio)
     {
         ratio = Math.Max(0, Math.Min(1, ratio));
         byte Darken(byte c) => (byte)Math.Round(c - c * ratio);
-        return Color.FromArgb(255, Darken(color.R), Darken(color.G), Darken(color.B));
+        return Windows.UI.Color.FromArgb(255, Darken(color.R), Darken(color.G), Darken(color.B));
     }
 
     private static Color HslToRgb(int hue, int saturation, int lightness)
@@ -181,7 +181,7 @@ public partial class Track
             b = HueToChannel(p, q, h - 1d / 3d);
         }
 
-        return Color.FromArgb(255, (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255));
+        return Windows.UI.Color.FromArgb(255, (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255));
     }
 }
 

@@ -1,4 +1,5 @@
 using Windows.Devices.Enumeration;
+using Windows.Media;
 using Windows.Media.Audio;
 using Windows.Media.Core;
 using Windows.Media.Effects;

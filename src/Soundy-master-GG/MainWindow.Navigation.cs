@@ -318,56 +318,6 @@ public sealed partial class MainWindow
         if (TxtBroadcastContent != null) TxtBroadcastContent.Text = "";
     }
 
-    private async void BtnBroadcastSubmit_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
-    {
-        var title = TxtBroadcastTitle.Text?.Trim();
-        var content = TxtBroadcastContent.Text?.Trim();
-
-        if (string.IsNullOrEmpty(title))
-        {
-            TxtBroadcastTitle.Focus(FocusState.Programmatic);
-            return;
-        }
-
-        if (string.IsNullOrEmpty(content))
-        {
-            TxtBroadcastContent.Focus(FocusState.Programmatic);
-            return;
-        }
-
-        BtnCreateBroadcast.IsEnabled = false;
-        TxtBroadcastTitle.IsEnabled = false;
-        TxtBroadcastContent.IsEnabled = false;
-
-        try
-        {
-            var ok = await Services.NotificationService.SendBroadcastAsync(title, content);
-            if (ok)
-            {
-                BroadcastComposerPanel.Visibility = Visibility.Collapsed;
-                TxtBroadcastTitle.Text = "";
-                TxtBroadcastContent.Text = "";
-                
-                ShowNotificationToast("СООБЩЕНИЕ ОТПРАВЛЕНО", "Сообщение успешно разослано всем пользователям.");
-            }
-            else
-            {
-                ShowNotificationToast("ОШИБКА", "Не удалось отправить сообщение. Попробуйте позже.");
-            }
-        }
-        catch (Exception ex)
-        {
-            App.AppLog("Broadcast UI error: " + ex);
-            ShowNotificationToast("ОШИБКА", "Произошла ошибка при отправке.");
-        }
-        finally
-        {
-            BtnCreateBroadcast.IsEnabled = true;
-            TxtBroadcastTitle.IsEnabled = true;
-            TxtBroadcastContent.IsEnabled = true;
-        }
-    }
-
     private void OnNewNotificationReceived(Models.NotificationItem notif)
     {
         ShowNotificationToast(notif.Title, notif.Message);

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.System;
 using Windows.UI.Core;
-using Soundy.Player.Core;
 using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.ViewModels;

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Shapes;
 using SoundyNative.Models;
 using SoundyNative.ViewModels;
 using Windows.Foundation;
-using Microsoft.Graphics.Canvas.Effects;
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -346,7 +346,7 @@ public sealed partial class MainWindow : Window
                             Size = 13
                         }
                     };
-                    pinBtn.Click += delegate { _ = NotificationService.TogglePinAsync(n); };
+                    pinBtn.Click += delegate { _ = NotificationService.TogglePinAsync(n.Id, !n.Pinned); };
                     rightRow.Children.Add(pinBtn);
                 }
 
@@ -386,15 +386,10 @@ public sealed partial class MainWindow : Window
                             Size = 13
                         }
                     };
-                    delBtn.Click += delegate
+                    delBtn.Click += async delegate
                     {
-                        PendingDeleteNotification = n;
-                        HideAllPanels();
-                        _SetKeepInTrayForAlert(false);
-                        panesGrid.Visibility = Visibility.Visible;
-                        try { p_trash_del.Opacity = 1; p_trash_del.IsHitTestVisible = true; } catch { }
-                        try { p_trash_cancel.Opacity = 1; p_trash_cancel.IsHitTestVisible = true; } catch { }
-                        paneLocalResetConfirm.Visibility = Visibility.Visible;
+                        await NotificationService.DeleteNotificationAsync(n.Id);
+                        UpdateNotificationsUi();
                     };
                     rightRow.Children.Add(delBtn);
                 }
@@ -541,7 +536,7 @@ public sealed partial class MainWindow : Window
                             delCommentBtn.Click += async delegate
                             {
                                 n.Comments?.Remove(c);
-                                await NotificationService.UpdateAsync(n);
+                                await NotificationService.DeleteCommentAsync(n.Id, c.Id);
                                 UpdateNotificationsUi();
                             };
                             Grid.SetColumn(delCommentBtn, 1);
@@ -613,7 +608,7 @@ public sealed partial class MainWindow : Window
                     var txt = txtComment?.Text.Trim();
                     if (!string.IsNullOrEmpty(txt))
                     {
-                        _ = NotificationService.AddCommentAsync(n, txt);
+                        _ = NotificationService.AddCommentAsync(n.Id, txt);
                         if (txtComment != null) txtComment.Text = "";
                     }
                 };
@@ -626,7 +621,7 @@ public sealed partial class MainWindow : Window
                         var txt = txtComment?.Text.Trim();
                         if (!string.IsNullOrEmpty(txt))
                         {
-                            _ = NotificationService.AddCommentAsync(n, txt);
+                            _ = NotificationService.AddCommentAsync(n.Id, txt);
                             if (txtComment != null) txtComment.Text = "";
                             e.Handled = true;
                         }

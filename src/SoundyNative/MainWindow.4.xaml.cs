@@ -157,9 +157,7 @@ namespace SoundyNative
                 selected: string.IsNullOrEmpty(currentId),
                 onClick: async () =>
                 {
-                    _vm.AudioService.SetOutputDevice(null);
-                    if (_fsViewModel != null)
-                        await _fsViewModel.BackendService.ApplyOutputDeviceAsync(null);
+                    await _vm.AudioService.SetOutputDeviceAsync(null);
                     UpdateDeviceLabel();
                     await LoadDeviceListAsync();
                 }));
@@ -172,9 +170,7 @@ namespace SoundyNative
                     selected: dev.Id == currentId,
                     onClick: async () =>
                     {
-                        _vm.AudioService.SetOutputDevice(dev);
-                        if (_fsViewModel != null)
-                            await _fsViewModel.BackendService.ApplyOutputDeviceAsync(dev);
+                        await _vm.AudioService.SetOutputDeviceAsync(dev);
                         UpdateDeviceLabel();
                         await LoadDeviceListAsync();
                     }));
@@ -425,7 +421,7 @@ namespace SoundyNative
                 var (sentOk, sentMsg, alreadySent) = await AuthService.SendRegisterCodeAsync(email);
                 if (!sentOk || alreadySent)
                 {
-                    var entered = sentOk ? await AskRegisterCodeAsync(email) : null;
+                    var entered = sentOk ? await PromptEmailCodeAsync(email) : null;
                     if (entered == null)
                     {
                         OnbRing.IsActive = false; OnbRing.Visibility = Visibility.Collapsed;
@@ -447,7 +443,7 @@ namespace SoundyNative
             if (OnbArrow != null) OnbArrow.Visibility = Visibility.Visible;
             _onbBusy = false;
 
-            if (result == AuthResult.Success)
+            if (result == AuthResult.Ok)
             {
                 GoToSetupPhase();
                 return;
@@ -488,7 +484,7 @@ namespace SoundyNative
                 // сохранены на сервере, при обычном входе так и задумано
                 if (restore && SettingsService.IsCurrentAccountLinked())
                 {
-                    try { await CloudSyncService.PullAndApplyAsync(); } catch { }
+                    try { await SyncService.SyncNowAsync(); } catch { }
                     AuthService.MarkCurrentAccount();
                 }
             });

@@ -391,10 +391,7 @@ public sealed partial class MainWindow
 
     private async void ArtistProfile_Click(object sender, RoutedEventArgs e)
     {
-        if (ArtistProfileButton.Tag is string art && !string.IsNullOrEmpty(art))
-        {
-            _ = AppNavigator.OpenArtistAsync(art);
-        }
+        OpenArtistProfile();
     }
 
     private static string ArtistReleaseCategory(ArtistRelease release)

@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window
             (peerId) => DispatcherQueue.TryEnqueue(() => UpdateDmThreadUi(peerId));
         UpdateNotificationsUi();
 
-        StartHelloAnimation();
+        ShowHelloIntro();
 
         AppSpotlight.Opened += (s, e) =>
         {

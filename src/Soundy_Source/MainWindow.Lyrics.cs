@@ -263,7 +263,7 @@ namespace SoundyNative
 
             if (loading && host.Children.Count == 0)
             {
-                host.Children.Add(Controls.Skeleton.Lines(lines: 7, fontSize: 26, lineHeight: 24, width: width));
+                host.Children.Add(Controls.Skeleton.Lines(count: 7, height: 26, spacing: 24, maxWidth: width));
             }
 
             host.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
@@ -417,9 +417,9 @@ namespace SoundyNative
 
         private void AnimateLyricsBackgroundTo(Windows.UI.Color top, Windows.UI.Color mid, Windows.UI.Color bottom, int durationMs = 700)
         {
-            AnimateColor(InWindowLyricsGradStop1, top, durationMs);
-            AnimateColor(InWindowLyricsGradStop2, mid, durationMs);
-            AnimateColor(InWindowLyricsGradStop3, bottom, durationMs);
+            AnimateBrushColor(InWindowLyricsGradStop1, top, durationMs);
+            AnimateBrushColor(InWindowLyricsGradStop2, mid, durationMs);
+            AnimateBrushColor(InWindowLyricsGradStop3, bottom, durationMs);
         }
 
         private void ApplyLyricsPaletteFromDominant(Windows.UI.Color dominant, bool animate)

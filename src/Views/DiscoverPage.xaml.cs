@@ -341,7 +341,7 @@ namespace SoundyNative.Views
             if (cached.Count > 0) RenderReleases(cached);
             else if (ReleaseCardsHost.Children.Count == 0)
                 for (int i = 0; i < 7; i++)
-                    ReleaseCardsHost.Children.Add(Skeleton.Card(170, delayIndex: i));
+                    ReleaseCardsHost.Children.Add(Skeleton.Card(170, seed: i));
             var fresh = (await HomeFeedService.GetReleasesAsync()).Where(WaveService.IsNicheDiscoveryCandidate).ToList();
             if (fresh.Count > 0) RenderReleases(fresh);
         }

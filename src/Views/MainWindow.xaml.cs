@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using SoundyNative.Models;
 using SoundyNative.ViewModels;
 using SoundyNative.Services;
-using SoundyNative.Helpers;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Shapes;

@@ -210,10 +210,6 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private async void BrowseCustomBg_Click(object sender, RoutedEventArgs e)
-    {
-    }
-
     private void PlayerViewModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_isInitializing) return;

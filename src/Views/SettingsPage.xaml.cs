@@ -18,7 +18,6 @@ using Windows.System;
 using Windows.UI;
 using SoundyNative.Controls;
 using SoundyNative.ViewModels;
-using SoundyNative.Helpers;
 using System.IO.Compression;
 using Windows.Storage;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -43,6 +42,7 @@ namespace SoundyNative.Views
     private bool _suppressBandEvents;
     private bool _zapretStratInit;
     private SoundCloudAccount.Status _sc;
+    private bool _styleListNeedsRefresh;
     private bool _scBusy;
     }
 }

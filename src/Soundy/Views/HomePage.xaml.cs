@@ -102,15 +102,15 @@ public sealed partial class HomePage : Page
 
                 var holder = CreateWaveCoverCard(track, slot);
                 var transform = GetSlotTransform(slot);
-                holder.Transform.TranslateX = transform.X;
-                holder.Transform.TranslateY = transform.Y;
-                holder.Transform.ScaleX = transform.Scale;
-                holder.Transform.ScaleY = transform.Scale;
-                holder.Transform.SkewY = transform.Skew;
-                holder.ShadeOverlay.Opacity = transform.Shade;
-                holder.Reflection.Opacity = transform.Reflection;
+                holder.Transform.TranslateX = transform.translateX;
+                holder.Transform.TranslateY = transform.translateY;
+                holder.Transform.ScaleX = transform.scaleX;
+                holder.Transform.ScaleY = transform.scaleY;
+                holder.Transform.SkewY = transform.skew;
+                holder.ShadeOverlay.Opacity = transform.shade;
+                holder.Reflection.Opacity = transform.reflectionOpacity;
                 holder.Card.Opacity = 1;
-                Canvas.SetZIndex(holder.Card, transform.Z);
+                Canvas.SetZIndex(holder.Card, transform.rest);
                 WaveCarouselHost.Children.Add(holder.Card);
                 _activeCards.Add(holder);
             }
@@ -130,22 +130,22 @@ public sealed partial class HomePage : Page
             var trans = GetSlotTransform(newSlot);
             
             if (newSlot == 0) Canvas.SetZIndex(holder.Card, 120);
-            else if (oldSlot != 0 && trans.Z > Canvas.GetZIndex(holder.Card)) Canvas.SetZIndex(holder.Card, trans.Z);
+            else if (oldSlot != 0 && trans.rest > Canvas.GetZIndex(holder.Card)) Canvas.SetZIndex(holder.Card, trans.rest);
 
             holder.StartX = holder.Transform.TranslateX;
-            holder.TargetX = trans.X;
+            holder.TargetX = trans.translateX;
             holder.StartY = holder.Transform.TranslateY;
-            holder.TargetY = trans.Y;
+            holder.TargetY = trans.translateY;
             holder.StartScaleX = holder.Transform.ScaleX;
-            holder.TargetScaleX = trans.Scale;
+            holder.TargetScaleX = trans.scaleX;
             holder.StartScaleY = holder.Transform.ScaleY;
-            holder.TargetScaleY = trans.Scale;
+            holder.TargetScaleY = trans.scaleY;
             holder.StartSkewY = holder.Transform.SkewY;
-            holder.TargetSkewY = trans.Skew;
+            holder.TargetSkewY = trans.skew;
             holder.StartShade = holder.ShadeOverlay.Opacity;
-            holder.TargetShade = trans.Shade;
+            holder.TargetShade = trans.shade;
             holder.StartReflection = holder.Reflection.Opacity;
-            holder.TargetReflection = trans.Reflection;
+            holder.TargetReflection = trans.reflectionOpacity;
             holder.StartOpacity = 1;
             holder.TargetOpacity = 1;
 
@@ -175,30 +175,30 @@ public sealed partial class HomePage : Page
             var target = GetSlotTransform(targetSlot);
 
             card.CurrentSlot = targetSlot;
-            card.Transform.TranslateX = start.X;
-            card.Transform.TranslateY = start.Y;
-            card.Transform.ScaleX = start.Scale;
-            card.Transform.ScaleY = start.Scale;
-            card.Transform.SkewY = start.Skew;
-            card.ShadeOverlay.Opacity = start.Shade;
-            card.Reflection.Opacity = start.Reflection;
+            card.Transform.TranslateX = start.translateX;
+            card.Transform.TranslateY = start.translateY;
+            card.Transform.ScaleX = start.scaleX;
+            card.Transform.ScaleY = start.scaleY;
+            card.Transform.SkewY = start.skew;
+            card.ShadeOverlay.Opacity = start.shade;
+            card.Reflection.Opacity = start.reflectionOpacity;
             card.Card.Opacity = 0.96;
-            Canvas.SetZIndex(card.Card, target.Z);
+            Canvas.SetZIndex(card.Card, target.rest);
 
-            card.StartX = start.X;
-            card.TargetX = target.X;
-            card.StartY = start.Y;
-            card.TargetY = target.Y;
-            card.StartScaleX = start.Scale;
-            card.TargetScaleX = target.Scale;
-            card.StartScaleY = start.Scale;
-            card.TargetScaleY = target.Scale;
-            card.StartSkewY = start.Skew;
-            card.TargetSkewY = target.Skew;
-            card.StartShade = start.Shade;
-            card.TargetShade = target.Shade;
-            card.StartReflection = start.Reflection;
-            card.TargetReflection = target.Reflection;
+            card.StartX = start.translateX;
+            card.TargetX = target.translateX;
+            card.StartY = start.translateY;
+            card.TargetY = target.translateY;
+            card.StartScaleX = start.scaleX;
+            card.TargetScaleX = target.scaleX;
+            card.StartScaleY = start.scaleY;
+            card.TargetScaleY = target.scaleY;
+            card.StartSkewY = start.skew;
+            card.TargetSkewY = target.skew;
+            card.StartShade = start.shade;
+            card.TargetShade = target.shade;
+            card.StartReflection = start.reflectionOpacity;
+            card.TargetReflection = target.reflectionOpacity;
             card.StartOpacity = 0.96;
             card.TargetOpacity = 1;
 
@@ -220,19 +220,19 @@ public sealed partial class HomePage : Page
             var target = GetSlotTransform(Math.Clamp(outgoingSlot, -7, 7));
 
             card.StartX = card.Transform.TranslateX;
-            card.TargetX = target.X;
+            card.TargetX = target.translateX;
             card.StartY = card.Transform.TranslateY;
-            card.TargetY = target.Y;
+            card.TargetY = target.translateY;
             card.StartScaleX = card.Transform.ScaleX;
-            card.TargetScaleX = target.Scale;
+            card.TargetScaleX = target.scaleX;
             card.StartScaleY = card.Transform.ScaleY;
-            card.TargetScaleY = target.Scale;
+            card.TargetScaleY = target.scaleY;
             card.StartSkewY = card.Transform.SkewY;
-            card.TargetSkewY = target.Skew;
+            card.TargetSkewY = target.skew;
             card.StartShade = card.ShadeOverlay.Opacity;
-            card.TargetShade = target.Shade;
+            card.TargetShade = target.shade;
             card.StartReflection = card.Reflection.Opacity;
-            card.TargetReflection = target.Reflection;
+            card.TargetReflection = target.reflectionOpacity;
             card.StartOpacity = 1;
             card.TargetOpacity = 0.72;
 
@@ -271,14 +271,14 @@ public sealed partial class HomePage : Page
                 foreach (var card in _activeCards)
                 {
                     var final = GetSlotTransform(card.CurrentSlot);
-                    card.Transform.TranslateX = final.X;
-                    card.Transform.TranslateY = final.Y;
-                    card.Transform.ScaleX = final.Scale;
-                    card.Transform.ScaleY = final.Scale;
-                    card.Transform.SkewY = final.Skew;
-                    card.ShadeOverlay.Opacity = final.Shade;
+                    card.Transform.TranslateX = final.translateX;
+                    card.Transform.TranslateY = final.translateY;
+                    card.Transform.ScaleX = final.scaleX;
+                    card.Transform.ScaleY = final.scaleY;
+                    card.Transform.SkewY = final.skew;
+                    card.ShadeOverlay.Opacity = final.shade;
                     card.Card.Opacity = 1;
-                    Canvas.SetZIndex(card.Card, final.Z);
+                    Canvas.SetZIndex(card.Card, final.rest);
                 }
             }
         };
@@ -293,15 +293,15 @@ public sealed partial class HomePage : Page
         foreach (var card in _activeCards)
         {
             var transform = GetSlotTransform(card.CurrentSlot);
-            card.Transform.TranslateX = transform.X;
-            card.Transform.TranslateY = transform.Y;
-            card.Transform.ScaleX = transform.Scale;
-            card.Transform.ScaleY = transform.Scale;
-            card.Transform.SkewY = transform.Skew;
-            card.ShadeOverlay.Opacity = transform.Shade;
-            card.Reflection.Opacity = transform.Reflection;
+            card.Transform.TranslateX = transform.translateX;
+            card.Transform.TranslateY = transform.translateY;
+            card.Transform.ScaleX = transform.scaleX;
+            card.Transform.ScaleY = transform.scaleY;
+            card.Transform.SkewY = transform.skew;
+            card.ShadeOverlay.Opacity = transform.shade;
+            card.Reflection.Opacity = transform.reflectionOpacity;
             card.Card.Opacity = 1;
-            Canvas.SetZIndex(card.Card, transform.Z);
+            Canvas.SetZIndex(card.Card, transform.rest);
         }
     }
 
@@ -321,7 +321,7 @@ public sealed partial class HomePage : Page
         ReleasesLoadingPanel.Visibility = Visibility.Collapsed;
         ReleasesScrollViewer.Visibility = Visibility.Visible;
         return LoadLiveRowAsync(ReleasesContainer, "releases", HomeFeedService.GetReleasesAsync,
-            releaseDate: false, HomeFeedService.ReleaseLabel, seeAll: false);
+            ranked: false, HomeFeedService.ReleaseLabel);
     }
 
     async void RefreshReleases_Click(object sender, RoutedEventArgs e)
@@ -388,5 +388,20 @@ public sealed partial class HomePage : Page
         K(s3, 0.90, 360, 40);
         K(s4, 0.40, 260, 120);
         return sb;
+    }
+
+    static void Kf(Storyboard sb, DependencyObject target, string property, double to, int ms, int delay)
+    {
+        var animation = new DoubleAnimation
+        {
+            To = to,
+            Duration = TimeSpan.FromMilliseconds(ms),
+            BeginTime = TimeSpan.FromMilliseconds(delay),
+            AutoReverse = true,
+            EnableDependentAnimation = true,
+        };
+        Storyboard.SetTarget(animation, target);
+        Storyboard.SetTargetProperty(animation, property);
+        sb.Children.Add(animation);
     }
 }

@@ -549,6 +549,58 @@ public static class AuthService
         catch { }
     }
 
+    /// <summary>Тихий вход по сохранённой сессии: если токен есть, сервер подтверждает его и отдаёт профиль.</summary>
+    public static async Task<bool> SignInCachedAsync()
+    {
+        if (string.IsNullOrEmpty(_state.Token)) return false;
+        await RefreshMeAsync();
+        return IsSignedIn;
+    }
+
+    /// <summary>Запоминает почту вошедшего аккаунта для следующего входа.</summary>
+    public static void LinkEmailIfSignedIn()
+    {
+        if (!IsSignedIn || string.IsNullOrWhiteSpace(Current.Email)) return;
+        _state.LastEmail = Current.Email;
+        Save();
+    }
+
+    /// <summary>Привязывает настройки этого устройства к вошедшему аккаунту.</summary>
+    public static void MarkCurrentAccount()
+    {
+        if (!IsSignedIn) return;
+        SettingsService.Settings.LinkedAccountId = Current.Id;
+        SettingsService.Save();
+    }
+
+    /// <summary>Код сброса пароля на почту текущего аккаунта.</summary>
+    public static Task<(bool Ok, string Message)> ForgotPasswordAsync()
+        => SendPasswordResetCodeAsync(Current?.Email ?? LastUsedEmail ?? "");
+
+    /// <summary>Публичный профиль пользователя по id: GET /users/{id}.</summary>
+    public static async Task<(bool Ok, string Message, PublicUser User)> GetPublicUserAsync(string id)
+    {
+        try
+        {
+            var (status, json) = await SendAsync(HttpMethod.Get, "/users/" + Uri.EscapeDataString(id ?? ""));
+            var u = json?["user"];
+            if (status != 200 || u is null)
+                return (false, json?["message"]?.GetValue<string>() ?? "Профиль недоступен", null);
+            var a = ParseUser(u);
+            return (true, null, new PublicUser
+            {
+                Id = a.Id, Username = a.Username ?? "", Name = a.DisplayName ?? "", Bio = a.Bio, AvatarUrl = a.AvatarUrl,
+                BannerUrl = a.BannerUrl, AvatarFrame = a.AvatarFrame, Presence = a.Presence, StatusText = a.StatusText,
+                ShareListening = a.ShareListening, Badges = a.Badges, CreatedAt = a.CreatedAt,
+                TotalPlays = u["totalPlays"]?.GetValue<int>() ?? 0,
+                UniqueTracks = u["uniqueTracks"]?.GetValue<int>() ?? 0,
+                ListenedSeconds = u["listenedSeconds"]?.GetValue<double>() ?? 0,
+                TopArtists = u["topArtists"]?.AsArray().Select(x => x?.GetValue<string>() ?? "").Where(x => x != "").ToList() ?? new(),
+            });
+        }
+        catch { return (false, "Нет связи с сервером Soundy", null); }
+    }
+
     public static void SignOut()
     {
         var token = _state.Token;
@@ -581,7 +633,7 @@ public static class AuthService
         ["owner"] = "Владелец", ["admin"] = "Администратор", ["moderator"] = "Модератор", ["user"] = "Пользователь"
     };
 
-    private static UserAccount ParseUser(JsonNode u)
+    internal static UserAccount ParseUser(JsonNode u)
     {
         if (u is null) return null;
         var role = u["role"]?.GetValue<string>() ?? "user";

@@ -182,6 +182,18 @@ public partial class MainViewModel : ObservableObject {
         };
     }
 
+    /// <summary>Перечитывает плейлисты пользователя из хранилища.</summary>
+    public void RefreshPlaylists() {
+        MyPlaylists.Clear();
+        foreach (var pl in Services.PlaylistService.GetAllPlaylists()) MyPlaylists.Add(pl);
+    }
+
+    /// <summary>Данные главной: история прослушиваний и персональные релизы.</summary>
+    public async System.Threading.Tasks.Task LoadHomeAsync(bool forceRefresh) {
+        LoadUserHistory();
+        try { await Services.RecommendationService.GetPersonalizedReleasesAsync(); } catch { }
+    }
+
     public void LoadUserHistory() {
         try {
             RecentlyPlayed.Clear();

@@ -109,7 +109,7 @@ namespace SoundyNative.Views
             ApplyTheme();
             RefreshWaveStack();
             UpdateHomeFooter();
-            LoadModernSection(forceHeroImageRefresh: true);
+            LoadModernSection(forceRefresh: true);
             // My Wave is part of Home, so prepare it in the background without awaiting.
             _ = ViewModel.PrepareWaveAsync();
         }
@@ -252,7 +252,7 @@ namespace SoundyNative.Views
             var isEn = LocalizationService.CurrentLanguage == "EN";
             var labels = isEn
                 ? new[] { "any", "energetic", "calm", "on the road", "favorites", "discovery", "niche" }
-                : WaveModes.Select(x => x.RuLabel).ToArray();
+                : WaveModes.Select(x => x.Label).ToArray();
             for (var i = 0; i < WaveModes.Length; i++)
             {
                 var (mode, _) = WaveModes[i];

@@ -291,11 +291,11 @@ public sealed partial class HomePage : Page
             return;
         }
         var name = (box.Text ?? "").Trim();
-        if (string.IsNullOrEmpty(name) || WaveService.Account == null)
+        if (string.IsNullOrEmpty(name) || AuthService.Current == null)
         {
             return;
         }
-        var created = await WaveService.CreatePlaylistAsync(name);
+        var created = ViewModel.CreatePlaylistPersisted(name);
         if (created != null)
         {
             ViewModel.RefreshPlaylists();
@@ -328,8 +328,8 @@ public sealed partial class HomePage : Page
     {
         if (_liveRows.TryGetValue(container, out var current))
         {
-            RenderLiveRow(container, current.tracks, ranked, meta);
-            if (!forceRefresh && DateTime.UtcNow - current.ts < TimeSpan.FromMinutes(10))
+            RenderLiveRow(container, current.Tracks, ranked, meta);
+            if (!forceRefresh && DateTime.UtcNow - current.At < TimeSpan.FromMinutes(10))
             {
                 return;
             }
@@ -442,7 +442,7 @@ public sealed partial class HomePage : Page
 
         LiquidScroll.ForwardWheel(sv, ContentView);
 
-        ShelfNavigation.Attach(sv, shadow: false);
+        ShelfNavigation.Attach(sv, minimal: false);
         sv.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(Carousel_PointerPressed), true);
         sv.AddHandler(UIElement.PointerMovedEvent, new PointerEventHandler(Carousel_PointerMoved), true);
         sv.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(Carousel_PointerReleased), true);

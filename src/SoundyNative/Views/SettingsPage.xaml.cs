@@ -243,7 +243,7 @@ namespace SoundyNative.Views
                 SettingsDesktopProfileDescription.Text = account.Email;
                 BtnChangePassword.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
 
-                AccountBadgesHost.Children.Add(SoundyNative.Controls.Badges.Row(account.Badges, iconSize: 18, spacing: 4));
+                AccountBadgesHost.Children.Add(SoundyNative.Controls.Badges.Row(account.Badges, size: 18, spacing: 4));
             }
             else
             {
@@ -284,13 +284,13 @@ namespace SoundyNative.Views
                 return;
             }
             if (res != ContentDialogResult.Primary) return;
-            var err = await AuthService.ChangePasswordAsync(cur.Password, nw.Password);
-            if (!string.IsNullOrEmpty(err))
+            var (changed, err) = await AuthService.ChangePasswordAsync(cur.Password, nw.Password);
+            if (!changed)
             {
                 var fail = new ContentDialog
                 {
                     Title = LocalizationService.CurrentLanguage == "EN" ? "Password was not changed" : "Не удалось сменить пароль",
-                    Content = ErrorText.Localize(err),
+                    Content = err,
                     CloseButtonText = LocalizationService.OkText,
                     DefaultButton = ContentDialogButton.Close,
                     XamlRoot = XamlRoot,

@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.Web.WebView2.Core;
 using Services;
-using Voice;
 
 public sealed partial class MainWindow : Window
 {

@@ -16,7 +16,6 @@ using Windows.Management.Deployment;
 using Windows.Devices.Enumeration;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using SoundyNative.Helpers;
 using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.ViewModels;
@@ -37,60 +36,9 @@ namespace SoundyNative.Views
     {
         async void VkAccount_Click(object sender, RoutedEventArgs e)
         {
-            try { await YmGateService.RefreshCookieFromWebView2Async(); }
+            try { OpenVkAuth(); }
             catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex.Message); }
             UpdateAccountCard();
-        }
-        async Task LoadOutputDevicesAsync()
-        {
-            if (_isLoadingOutputDevices)
-                return;
-
-            _isLoadingOutputDevices = true;
-            try
-            {
-                var devices = await SoundyNative.ViewModels.MainViewModel.Instance.AudioService.GetOutputDevicesAsync();
-                _isInitializing = true;
-                OutputDeviceCombo.Items.Clear();
-
-                var defaultItem = new ComboBoxItem
-                {
-                    Content = LocalizationService.Get("SystemDefaultDevice"),
-                    Tag = null
-                };
-                OutputDeviceCombo.Items.Add(defaultItem);
-                OutputDeviceCombo.SelectedItem = defaultItem;
-
-                foreach (var device in devices)
-                {
-                    var item = new ComboBoxItem
-                    {
-                        Content = device.Name,
-                        Tag = device,
-                        IsEnabled = true,
-                        FontSize = 12
-                    };
-                    OutputDeviceCombo.Items.Add(item);
-                    if (device.Id == SettingsService.Settings.OutputDeviceId)
-                        OutputDeviceCombo.SelectedItem = item;
-                }
-
-                OutputDeviceStatus.Text = devices.Count == 0
-                    ? (LocalizationService.CurrentLanguage == "EN"
-                        ? "Using windows default output."
-                        : "Используется устройство windows по умолчанию.")
-                    : $"{LocalizationService.Get("AudioOutput")} · {devices.Count}";
-                _outputDevicesLoaded = true;
-            }
-            catch (Exception ex)
-            {
-                OutputDeviceStatus.Text = $"{LocalizationService.Get("AudioOutput")} · {ex.Message}";
-            }
-            finally
-            {
-                _isInitializing = false;
-                _isLoadingOutputDevices = false;
-            }
         }
         async void RefreshAudioDevices_Click(object sender, RoutedEventArgs e)
         {
@@ -359,8 +307,8 @@ namespace SoundyNative.Views
             try
             {
                 var folder = (sender as Button)?.Tag as string == "Config"
-                    ? Path.GetDirectoryName(SettingsService.SettingsFilePath)
-                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StartupValueName);
+                    ? System.IO.Path.GetDirectoryName(SettingsService.SettingsFilePath)
+                    : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StartupValueName);
                 Directory.CreateDirectory(folder);
                 Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true });
                 StorageActionStatus.Text = folder;

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
-using Microsoft.Graphics.Canvas.Effects;
 using Windows.System;
 using Windows.Storage;
 using Windows.UI;
@@ -22,7 +21,6 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Numerics;
-using SoundyNative.Generated;
 using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.Controls;
@@ -118,7 +116,7 @@ public sealed partial class MainWindow
             FontSize = 20,
             FontWeight = Microsoft.UI.Text.FontWeights.Medium
         });
-        titleRow.Children.Add(Badges.Row(user.Badges, iconSize: 18, spacing: 5));
+        titleRow.Children.Add(Badges.Row(user.Badges, size: 18, spacing: 5));
         panel.Children.Add(titleRow);
 
         if (!string.IsNullOrWhiteSpace(user.Username))

@@ -118,7 +118,7 @@ public sealed partial class SettingsPage : Page
     private async void BrowseZapret_Click(object sender, RoutedEventArgs e)
     {
         var picker = new Windows.Storage.Pickers.FileOpenPicker();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
+        InitializeWithWindow.Initialize(picker, App.WindowHandle);
         picker.FileTypeFilter.Add(".exe");
         picker.FileTypeFilter.Add(".bat");
         var file = await picker.PickSingleFileAsync();

@@ -52,27 +52,6 @@ public sealed partial class SettingsPage : Page
     catch { }
 }
 
-private async void BrowseZapret_Click(object _, RoutedEventArgs __)
-{
-    try
-    {
-        var openPicker = new Windows.Storage.Pickers.FileOpenPicker();
-        WinRT.Interop.InitializeWithWindow.Initialize(openPicker, App.WindowHandle);
-        openPicker.FileTypeFilter.Add(".bat");
-        openPicker.FileTypeFilter.Add(".exe");
-        openPicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Desktop;
-
-        var file = await openPicker.PickSingleFileAsync();
-        if (file != null)
-        {
-            TxtZapretPath.Text = file.Path;
-            SoundyNative.Services.SettingsService.Settings.ZapretExePath = file.Path;
-            MarkDirty();
-        }
-    }
-    catch { }
-}
-
 private async void ShowChangePasswordDialog()
 {
     var oldBox = new Microsoft.UI.Xaml.Controls.PasswordBox { PlaceholderText = "Текущий пароль" };

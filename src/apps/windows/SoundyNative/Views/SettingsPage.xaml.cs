@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.System;
 using Windows.UI;
-using SoundyNative.Helpers;
 using SoundyNative.Services;
 
 namespace SoundyNative.Views;

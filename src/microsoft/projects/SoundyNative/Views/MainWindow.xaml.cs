@@ -1,5 +1,3 @@
-using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -287,7 +285,7 @@ public sealed partial class MainWindow : Window
                 var userG = FindUserByNickOrEmail(parts[1]);
                 if (userG == null) { AppendTerminalLog($"Ошибка: пользователь '{parts[1]}' не найден."); return; }
                 var grantBadge = parts[2].ToUpperInvariant();
-                if (!Badges.All.Any(x => x.Key == grantBadge)) { AppendTerminalLog("Нет такого значка. Есть: CREATOR, DEVELOPER, MODERATOR, VERIFIED"); return; }
+                if (!Badges.All.Any(x => x.key == grantBadge)) { AppendTerminalLog("Нет такого значка. Есть: CREATOR, DEVELOPER, MODERATOR, VERIFIED"); return; }
                 if (userG.GrantedBadges?.Contains(grantBadge) != true) AuthService.ToggleBadge(userG.Email, grantBadge);
                 RefreshSelectedAdminUser();
                 AppendTerminalLog($"Значок «{Badges.Title(grantBadge)}» выдан: {userG.DisplayName}.");
