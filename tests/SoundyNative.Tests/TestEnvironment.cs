@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SoundyNative.Tests;
 
 /// <summary>Points the app's stores and its diagnostic log at a temporary folder before any test runs.</summary>

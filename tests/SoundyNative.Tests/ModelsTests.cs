@@ -1,0 +1,84 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using SoundyNative.Models;
+using SoundyNative.Services;
+
+namespace SoundyNative.Tests;
+
+public class ModelsTests
+{
+    [Fact]
+    public void Track_MatchesById_ElseByTitleAndArtist_AndHashesAlike()
+    {
+        var a = new Track { Id = "YT:abc", Title = "Song", Artist = "Band" };
+        Assert.True(a.Matches(new Track { Id = "yt:ABC", Title = "Other" }));
+        Assert.Equal(a.GetHashCode(), new Track { Id = "yt:abc" }.GetHashCode());
+
+        var byName = new Track { Title = " Song ", Artist = "BAND" };
+        Assert.True(byName.Equals(new Track { Title = "song", Artist = "band" }));
+        Assert.Equal(byName.GetHashCode(), new Track { Title = "song", Artist = "band" }.GetHashCode());
+        Assert.False(byName.Matches(new Track { Title = "song", Artist = "another" }));
+        Assert.False(a.Matches(null));
+    }
+
+    [Fact]
+    public void Playlist_TracksSurviveThePlaylistStoreRoundTrip()
+    {
+        var playlist = new Playlist
+        {
+            Title = "Road",
+            Tracks = [new Track { Id = "sc:1", Title = "Night", Artist = "X", Duration = TimeSpan.FromSeconds(95), Quality = "FLAC", Tags = ["ai"], IsLiked = true }],
+        };
+        PlaylistService.AddOrUpdate(playlist);
+
+        PlaylistService.Load();
+        var stored = PlaylistService.GetAllPlaylists().Single(p => p.Id == playlist.Id);
+        var track = Assert.Single(stored.Tracks);
+        Assert.True(track.Matches(playlist.Tracks[0]));
+        Assert.Equal(TimeSpan.FromSeconds(95), track.Duration);
+        Assert.True(track.IsFlac);
+        Assert.True(track.IsAiGenerated);
+        Assert.Equal("sc", track.Source);
+        Assert.Equal("Road", stored.Title);
+    }
+
+    [Fact]
+    public void UserAccount_IsParsedFromTheServerUserWithProfileFields()
+    {
+        var json = JsonNode.Parse("""
+            { "id": "u1", "email": "a@b.c", "name": "Ann", "username": "ann", "role": "admin",
+              "badges": ["CREATOR"], "granted": ["VERIFIED"], "bio": "hi", "avatar": "/a/1.jpg",
+              "avatarFrame": "gold", "presence": "dnd", "statusText": "busy", "shareListening": false,
+              "createdAt": 1700000000000 }
+            """)!;
+
+        var user = AuthService.ParseUser(json);
+
+        Assert.Equal("u1", user.Id);
+        Assert.Equal("Администратор", user.Role);
+        Assert.Equal(new[] { "CREATOR" }, user.Badges);
+        Assert.Equal(new[] { "VERIFIED" }, user.GrantedBadges);
+        Assert.Equal("https://music-service.example/a/1.jpg", user.AvatarUrl);
+        Assert.Equal(("gold", "dnd", "busy", false), (user.AvatarFrame, user.Presence, user.StatusText, user.ShareListening));
+        Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1700000000000).UtcDateTime, user.CreatedAt);
+
+        // The account is persisted as JSON: the new fields come back, Id under the server's "id".
+        var copy = JsonSerializer.Deserialize<UserAccount>(JsonSerializer.Serialize(user))!;
+        Assert.Equal(("u1", "dnd", "hi"), (copy.Id, copy.Presence, copy.Bio));
+        Assert.True(copy.SameAccount(user));
+    }
+
+    [Fact]
+    public void AppSettings_RoundTripKeepsDefaultsAndValues()
+    {
+        var settings = new AppSettings { Volume = 42, EqBands = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10], AudioQuality = "Lossless" };
+
+        var copy = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(settings))!;
+
+        Assert.Equal(42, copy.Volume);
+        Assert.Equal(10, copy.EqBands.Count);
+        Assert.Equal("lossless", copy.QualityTier);
+        Assert.Equal(("RU", "OLED", 10), (copy.Language, copy.Theme, copy.AutoEqBands.Count));
+        Assert.Equal("high", new AppSettings().QualityTier);
+    }
+}
