@@ -376,6 +376,9 @@ public sealed partial class MainWindow : Window
         if (this.Content is UIElement rootElement)
         {
             rootElement.PreviewKeyDown += RootElement_PreviewKeyDown;
+            // Звуки интерфейса (щелчки при наборе текста) — настройка UiSounds.
+            AudioFeedbackService.IsEnabled = SettingsService.Settings.UiSounds;
+            AudioFeedbackService.AttachGlobal(rootElement);
             // Боковые кнопки мыши перехватываем ЗДЕСЬ — на корневом UIElement главного
             // окна, заведомо живом в ЛЮБОМ состоянии, какая отдельная страница бы
             // ни была открыта.

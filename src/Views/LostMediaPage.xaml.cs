@@ -16,6 +16,18 @@ namespace SoundyNative.Views
             NavigationCacheMode = NavigationCacheMode.Required;
             ApplyLocalization();
             LocalizationService.LanguageChanged += (s, e) => ApplyLocalization();
+            _ = LoadArchiveAsync();
+        }
+
+        // Записи архива — из Internet Archive; первые три показаны карточками.
+        private async System.Threading.Tasks.Task LoadArchiveAsync()
+        {
+            if (ViewModel.LostMediaItems.Count == 0)
+                foreach (var track in (await InternetArchiveService.SearchAsync("lost media")).Take(12))
+                    ViewModel.LostMediaItems.Add(new Models.LostMediaItem { Track = track });
+            var rows = new[] { Row1, Row2, Row3 };
+            for (int i = 0; i < rows.Length; i++)
+                rows[i].Content = i < ViewModel.LostMediaItems.Count ? $"{ViewModel.LostMediaItems[i].Track?.Artist} — {ViewModel.LostMediaItems[i].Track?.Title}" : null;
         }
 
         private void ApplyLocalization()

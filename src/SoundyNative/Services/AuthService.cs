@@ -15,7 +15,7 @@ namespace SoundyNative.Services;
 
 public static class AuthService
 {
-    private const string Api = "https://music-service.example/api";
+    internal static string Api = "https://music-service.example/api";
     private static readonly HttpClient _http = NetworkService.CreateHttpClient(TimeSpan.FromSeconds(20));
     private static readonly string StateFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soundy", "account.dat");
     private static readonly string LocalBannerFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soundy", "profile-banner.jpg");
