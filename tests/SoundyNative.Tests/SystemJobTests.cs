@@ -99,6 +99,7 @@ public class SystemJobTests
             var progress = new List<double>();
             var path = await UpdateService.DownloadInstallerAsync(new Progress<double>(progress.Add), CancellationToken.None);
             Assert.Equal(installer.Length, new FileInfo(path).Length);
+            File.Delete(path);
             await Task.Delay(100);
             Assert.Equal(1.0, progress.Max());
 
