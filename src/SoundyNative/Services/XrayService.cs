@@ -18,7 +18,7 @@ public static class XrayService
     private static readonly object _lock = new();
     private static Process? _process;
 
-    internal static string Folder { get; set; } = Path.Combine(AppContext.BaseDirectory, "xray");
+    private static readonly string Folder = Path.Combine(AppContext.BaseDirectory, "xray");
 
     public static bool IsRunning => _process is { HasExited: false };
     public static bool IsReady { get; private set; }
