@@ -63,17 +63,28 @@ public static class InternetArchiveService
 
 internal static class BackendJson
 {
+    /// <summary>Запрос к бэкенду Soundy с токеном сессии: успех ответа, его код и JSON (null — пустой ответ).</summary>
+    public static async Task<(bool Ok, System.Net.HttpStatusCode Status, JsonDocument? Body)> SendAsync(
+        HttpClient http, HttpMethod method, string path, object? body = null, CancellationToken ct = default)
+    {
+        using var req = new HttpRequestMessage(method, MusicApiService.BaseUrl.TrimEnd('/') + path);
+        if (!string.IsNullOrEmpty(AuthService.Token)) req.Headers.Add("X-Soundy-Token", AuthService.Token);
+        if (body != null) req.Content = new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
+        using var resp = await http.SendAsync(req, ct);
+        var text = await resp.Content.ReadAsStringAsync(ct);
+        return (resp.IsSuccessStatusCode, resp.StatusCode, string.IsNullOrWhiteSpace(text) ? null : JsonDocument.Parse(text));
+    }
+
     public static async Task<JsonDocument?> GetAsync(HttpClient http, string path, CancellationToken ct)
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, MusicApiService.BaseUrl.TrimEnd('/') + path);
-            if (AuthService.IsSignedIn) req.Headers.Add("X-Soundy-Token", AuthService.Token);
-            using var resp = await http.SendAsync(req, ct);
-            if (!resp.IsSuccessStatusCode) return null;
-            return JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+            var (ok, _, doc) = await SendAsync(http, HttpMethod.Get, path, ct: ct);
+            if (ok) return doc;
+            doc?.Dispose();
         }
-        catch { return null; }
+        catch { }
+        return null;
     }
 
     /// <summary>Список треков: массив или объект с полем tracks.</summary>

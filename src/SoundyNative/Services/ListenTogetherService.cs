@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -55,18 +54,14 @@ public static class ListenTogetherService
     {
         try
         {
-            using var req = new HttpRequestMessage(method, MusicApiService.BaseUrl.TrimEnd('/') + "/api/listen/rooms" + path);
-            req.Headers.Add("X-Soundy-Token", AuthService.Token ?? "");
-            if (body != null) req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            using var resp = await _http.SendAsync(req);
-            var text = await resp.Content.ReadAsStringAsync();
-            using var doc = string.IsNullOrWhiteSpace(text) ? null : JsonDocument.Parse(text);
+            var (ok, status, doc) = await BackendJson.SendAsync(_http, method, "/api/listen/rooms" + path, body);
+            using var _ = doc;
             ListenRoomState? room = null;
             if (doc != null && doc.RootElement.TryGetProperty("room", out var r) && r.ValueKind == JsonValueKind.Object)
                 room = r.Deserialize<ListenRoomState>();
-            if (resp.IsSuccessStatusCode) return (true, null, room);
+            if (ok) return (true, null, room);
             var message = doc != null && doc.RootElement.TryGetProperty("message", out var m) ? m.GetString() : null;
-            return (false, message ?? (resp.StatusCode == System.Net.HttpStatusCode.NotFound
+            return (false, message ?? (status == System.Net.HttpStatusCode.NotFound
                 ? "Комната не найдена или уже закрыта." : "Сервер комнаты недоступен."), null);
         }
         catch (Exception ex)

@@ -27,13 +27,8 @@ public static class SoundCloudAccount
     {
         try
         {
-            using var req = new HttpRequestMessage(method, MusicApiService.BaseUrl.TrimEnd('/') + "/api/soundcloud" + path);
-            req.Headers.Add("X-Soundy-Token", AuthService.Token ?? "");
-            using var resp = await _http.SendAsync(req);
-            var text = await resp.Content.ReadAsStringAsync();
-            JsonDocument? body = null;
-            try { body = JsonDocument.Parse(text); } catch { }
-            return (resp.IsSuccessStatusCode, body);
+            var (ok, _, body) = await BackendJson.SendAsync(_http, method, "/api/soundcloud" + path);
+            return (ok, body);
         }
         catch (Exception ex)
         {
