@@ -217,8 +217,7 @@ public sealed partial class MainWindow
         if (PlayerCover != null) PlayerCover.Source = null;
         if (FsTitle != null) FsTitle.Text = "";
         if (FsArtist != null) FsArtist.Text = "";
-        _vm.Progress = 0;
-        UpdateProgress();
+        _vm.Progress = 0; // the view model's change notice moves the progress bars
         UpdateTimeUi();
         UpdatePlayState();
     }
