@@ -63,6 +63,7 @@ public sealed partial class MainWindow
         };
         if (page != "Home" && pageType == null) return;
         if (AppSpotlight?.IsOpen == true) AppSpotlight.Hide();
+        if (_vm.IsArtistCardOpen) CloseArtistCard_Click(null, null);
 
         _currentPage = page;
         bool home = page == "Home";
