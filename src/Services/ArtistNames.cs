@@ -7,7 +7,7 @@ namespace SoundyNative.Services;
 /// </summary>
 public static class ArtistNames
 {
-    private static readonly Regex Separators = new(@"\s*,\s*|\s+&\s+|\s+(?:feat\.?|ft\.?)\s+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex Separators = new(@"\s*,\s*|\s*•\s*|\s+&\s+|\s+(?:feat\.?|ft\.?)\s+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static List<string> Split(string? credit)
         => string.IsNullOrWhiteSpace(credit)
