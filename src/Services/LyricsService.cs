@@ -53,18 +53,7 @@ namespace SoundyNative.Services
             {
                 var url = MusicApiService.BaseUrl.TrimEnd('/') + "/api/lyrics?artist=" + Uri.EscapeDataString(track.Artist ?? "")
                     + "&title=" + Uri.EscapeDataString(track.Title ?? "") + "&duration=" + (int)track.Duration.TotalSeconds;
-                using var resp = await _http.GetAsync(url);
-                if (!resp.IsSuccessStatusCode) return new LyricsResult();
-                using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-                var root = doc.RootElement;
-                string Str(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-                var result = new LyricsResult
-                {
-                    SyncedLyrics = Str("synced"),
-                    PlainLyrics = Str("plain"),
-                    Source = Str("source"),
-                    GeniusUrl = Str("geniusUrl"),
-                };
+                var result = await _http.GetFromJsonAsync<LyricsResult>(url) ?? new LyricsResult();
                 result.Lines = ParseLrc(result.SyncedLyrics);
                 return result;
             }
