@@ -160,17 +160,7 @@ public sealed partial class HomePage : Page
             TxtUpdateHoldAction.Text = "Запускаем установку…";
             TxtUpdateDialogStatus.Text = "Сейчас Soundy перезапустится и завершит установку.";
             UpdateDialogProgressBar.Value = 1;
-            SettingsService.Save();
-
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-            {
-                FileName = exePath,
-                UseShellExecute = true,
-                WorkingDirectory = System.IO.Path.GetDirectoryName(exePath)
-            });
-
-            await Task.Delay(400);
-            Environment.Exit(0);
+            await UpdateService.RunInstallerAsync(exePath);
         }
         catch (Exception ex)
         {

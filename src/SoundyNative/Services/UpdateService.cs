@@ -97,7 +97,7 @@ public static class UpdateService
     }
 
     /// <summary>Скачивает установщик найденного обновления во временную папку; прогресс — доля от 0 до 1.</summary>
-    public static async Task<string> DownloadInstallerAsync(IProgress<double> progress, CancellationToken ct)
+    public static async Task<string> DownloadInstallerAsync(IProgress<double>? progress, CancellationToken ct)
     {
         if (PendingUpdate is not { } pending || !Uri.TryCreate(_pendingUrl, UriKind.Absolute, out var url))
             throw new InvalidOperationException("Нет доступного обновления");
@@ -120,6 +120,20 @@ public static class UpdateService
         }
         return path;
     }
+
+    /// <summary>Сохраняет настройки, запускает скачанный установщик и закрывает приложение.</summary>
+    public static async Task RunInstallerAsync(string exePath)
+    {
+        SettingsService.Save();
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        {
+            FileName = exePath,
+            UseShellExecute = true,
+            WorkingDirectory = Path.GetDirectoryName(exePath)
+        });
+        await Task.Delay(400);
+        Environment.Exit(0);
+    }
 }
 
 /// <summary>Запуск обновления из настроек и адреса, с которыми приложение обращается к бэкенду.</summary>
@@ -128,8 +142,20 @@ public static class SoundyUpdater
     public const string UserAgent = "SoundyMusicApp/2.7";
     public static string LicensesUrl => MusicApiService.BaseUrl.TrimEnd('/') + "/api/licenses";
 
-    /// <summary>Объявляет найденное обновление; главная показывает диалог загрузки и установки.</summary>
-    public static void Check() => _ = UpdateService.CheckForUpdatesAsync();
+    /// <summary>Проверяет обновление, скачивает установщик найденной версии и запускает его.</summary>
+    public static async void Check()
+    {
+        try
+        {
+            await UpdateService.CheckForUpdatesAsync();
+            if (UpdateService.PendingUpdate == null) return;
+            await UpdateService.RunInstallerAsync(await UpdateService.DownloadInstallerAsync(null, CancellationToken.None));
+        }
+        catch (Exception ex)
+        {
+            App.AppLog("Update download failed: " + ex.Message);
+        }
+    }
 }
 
 public static class DownloadService
