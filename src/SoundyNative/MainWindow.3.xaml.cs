@@ -386,10 +386,15 @@ public sealed partial class MainWindow : Window
                             Size = 13
                         }
                     };
-                    delBtn.Click += async delegate
+                    delBtn.Click += delegate
                     {
-                        await NotificationService.DeleteNotificationAsync(n.Id);
-                        UpdateNotificationsUi();
+                        PendingDeleteNotification = n;
+                        HideAllPanels();
+                        _SetKeepInTrayForAlert(false);
+                        panesGrid.Visibility = Visibility.Visible;
+                        try { p_trash_del.Opacity = 1; p_trash_del.IsHitTestVisible = true; } catch { }
+                        try { p_trash_cancel.Opacity = 1; p_trash_cancel.IsHitTestVisible = true; } catch { }
+                        paneLocalResetConfirm.Visibility = Visibility.Visible;
                     };
                     rightRow.Children.Add(delBtn);
                 }

@@ -278,4 +278,37 @@ public sealed partial class MainWindow
         _editingNotificationId = null;
         UpdateNotificationsUi();
     }
+
+    // ── Подтверждение удаления новости (panesGrid) ────────────────────────
+
+    private NotificationItem? PendingDeleteNotification;
+
+    /// <summary>Прячет все панели panesGrid.</summary>
+    private void HideAllPanels()
+    {
+        foreach (var pane in panesGrid.Children) pane.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>Оставлять ли список уведомлений открытым, пока показана панель; false — закрыть его.</summary>
+    private void _SetKeepInTrayForAlert(bool keep)
+    {
+        if (!keep) NotificationsFlyout.Hide();
+    }
+
+    private async void p_trash_del_Click(object sender, RoutedEventArgs e)
+    {
+        if (PendingDeleteNotification is not { } n) return;
+        p_trash_del.Opacity = p_trash_cancel.Opacity = 0.5;
+        p_trash_del.IsHitTestVisible = p_trash_cancel.IsHitTestVisible = false;
+        await NotificationService.DeleteNotificationAsync(n.Id);
+        p_trash_cancel_Click(sender, e);
+        UpdateNotificationsUi();
+    }
+
+    private void p_trash_cancel_Click(object sender, RoutedEventArgs e)
+    {
+        PendingDeleteNotification = null;
+        HideAllPanels();
+        panesGrid.Visibility = Visibility.Collapsed;
+    }
 }
