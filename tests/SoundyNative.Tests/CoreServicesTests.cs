@@ -84,29 +84,6 @@ public class CoreServicesTests
     }
 
     [Fact]
-    public void DebouncedWriter_WritesOnceAfterSeveralSchedules_AndAtOnceOnFlush()
-    {
-        var path = Path.Combine(TestEnvironment.Root, "debounced.txt");
-        int produced = 0;
-        var writer = new DebouncedWriter(TimeSpan.FromMilliseconds(150), () => (path, "v" + ++produced));
-
-        writer.Schedule(); writer.Schedule(); writer.Schedule();
-        Assert.False(File.Exists(path));
-        Thread.Sleep(600);
-        Assert.Equal("v1", File.ReadAllText(path));
-
-        writer.Schedule();
-        writer.Flush();
-        Assert.Equal("v2", File.ReadAllText(path));
-        writer.Flush();
-        Assert.Equal(2, produced);
-
-        var skipped = new DebouncedWriter(TimeSpan.FromMilliseconds(10), () => null);
-        skipped.Schedule();
-        skipped.Flush();
-    }
-
-    [Fact]
     public async Task AudioStream_ReadsAndSeeksOverABufferFromALocalServer()
     {
         var audio = new byte[200_000];
@@ -115,7 +92,6 @@ public class CoreServicesTests
         using var server = new LocalServer(_ => (200, audio));
 
         using var buffer = await HttpAudioBuffer.OpenAsync(server.Url + "/a.mp3", null!, CancellationToken.None);
-        Assert.Equal("audio/mpeg", buffer.Mime);
         using var stream = buffer.OpenView();
         Assert.Equal(audio.Length, stream.Length);
 

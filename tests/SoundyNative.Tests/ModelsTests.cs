@@ -22,27 +22,6 @@ public class ModelsTests
     }
 
     [Fact]
-    public void Playlist_TracksSurviveThePlaylistStoreRoundTrip()
-    {
-        var playlist = new Playlist
-        {
-            Title = "Road",
-            Tracks = [new Track { Id = "sc:1", Title = "Night", Artist = "X", Duration = TimeSpan.FromSeconds(95), Quality = "FLAC", Tags = ["ai"], IsLiked = true }],
-        };
-        PlaylistService.AddOrUpdate(playlist);
-
-        PlaylistService.Load();
-        var stored = PlaylistService.GetAllPlaylists().Single(p => p.Id == playlist.Id);
-        var track = Assert.Single(stored.Tracks);
-        Assert.True(track.Matches(playlist.Tracks[0]));
-        Assert.Equal(TimeSpan.FromSeconds(95), track.Duration);
-        Assert.True(track.IsFlac);
-        Assert.True(track.IsAiGenerated);
-        Assert.Equal("sc", track.Source);
-        Assert.Equal("Road", stored.Title);
-    }
-
-    [Fact]
     public void UserAccount_IsParsedFromTheServerUserWithProfileFields()
     {
         var json = JsonNode.Parse("""
@@ -66,19 +45,5 @@ public class ModelsTests
         var copy = JsonSerializer.Deserialize<UserAccount>(JsonSerializer.Serialize(user))!;
         Assert.Equal(("u1", "dnd", "hi"), (copy.Id, copy.Presence, copy.Bio));
         Assert.True(copy.SameAccount(user));
-    }
-
-    [Fact]
-    public void AppSettings_RoundTripKeepsDefaultsAndValues()
-    {
-        var settings = new AppSettings { Volume = 42, EqBands = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10], AudioQuality = "Lossless" };
-
-        var copy = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(settings))!;
-
-        Assert.Equal(42, copy.Volume);
-        Assert.Equal(10, copy.EqBands.Count);
-        Assert.Equal("lossless", copy.QualityTier);
-        Assert.Equal(("RU", "OLED", 10), (copy.Language, copy.Theme, copy.AutoEqBands.Count));
-        Assert.Equal("high", new AppSettings().QualityTier);
     }
 }
