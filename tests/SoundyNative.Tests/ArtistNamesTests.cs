@@ -10,6 +10,7 @@ public class ArtistNamesTests
         var names = ArtistNames.Split("● Imagine Dragons, JID & Arcane feat. imagine dragons");
 
         Assert.Equal(new[] { "Imagine Dragons", "JID", "Arcane" }, names);
+        Assert.Equal(new[] { "А", "Б" }, ArtistNames.Split("А • Б"));
         Assert.Empty(ArtistNames.Split("   "));
     }
 }

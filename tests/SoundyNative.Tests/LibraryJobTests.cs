@@ -10,7 +10,7 @@ public class LibraryJobTests
     public async Task Lyrics_FromTheBackendAreParsedIntoTimedLines()
     {
         using var server = new LocalServer(r => r.PathAndQuery.StartsWith("/api/lyrics?artist=Band&title=Night")
-            ? (200, """{"synced":"[ti:Night]\n[00:12.50]second\n[00:01.00][01:02,25]first and again\n","plain":"","source":"lrclib"}""")
+            ? (200, """{"syncedLyrics":"[ti:Night]\n[00:12.50]second\n[00:01.00][01:02,25]first and again\n","plainLyrics":"","source":"lrclib"}""")
             : (404, "{}"));
         MusicApiService.BaseUrl = server.Url;
 
@@ -101,8 +101,10 @@ public class LibraryJobTests
         PlaylistService.AddOrUpdate(playlist);
         playlist.Title = "Renamed";
         PlaylistService.AddOrUpdate(playlist);
+        playlist.Title = "Not saved";
         PlaylistService.Load();
-        Assert.Equal("Renamed", Assert.Single(PlaylistService.GetAllPlaylists(), p => p.Id == playlist.Id).Title);
+        var stored = Assert.Single(PlaylistService.GetAllPlaylists(), p => p.Id == playlist.Id);
+        Assert.Equal(("Renamed", "B"), (stored.Title, stored.Tracks[1].Title));
         PlaylistService.Delete(playlist.Id);
         PlaylistService.Load();
         Assert.DoesNotContain(PlaylistService.GetAllPlaylists(), p => p.Id == playlist.Id);

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.Views;
@@ -34,13 +35,26 @@ public class PersonalJobTests
     {
         var artist = "Artist " + Guid.NewGuid().ToString("N")[..6];
         var track = new Track { Id = "like:" + artist, Title = "T", Artist = artist };
+        // The like's entry in the sync state the program keeps for the guest (UserData/guest_sync.json).
+        bool SyncEntryDeleted()
+        {
+            using var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(TestEnvironment.Root, "Soundy", "UserData", "guest_sync.json")));
+            return state.RootElement.GetProperty("Pending").EnumerateArray()
+                .Single(c => c.GetProperty("Col").GetString() == "likes" && c.GetProperty("Id").GetString() == SyncService.Key(track))
+                .GetProperty("Deleted").GetBoolean();
+        }
 
+        // MainViewModel.ToggleLike records a like for sync and for My Wave.
+        SyncService.RecordLike(track, true);
         WaveService.RecordLike(track);
         WaveService.RecordLike(track);
+        Assert.False(SyncEntryDeleted());
         Assert.Contains(track.Id, WaveService.Profile.LikedTrackIds);
         Assert.Equal(3, WaveService.Profile.ArtistPlayCounts[artist]);
 
+        SyncService.RecordLike(track, false);
         WaveService.RecordLike(track, liked: false);
+        Assert.True(SyncEntryDeleted());
         Assert.DoesNotContain(track.Id, WaveService.Profile.LikedTrackIds);
         Assert.Equal(0, WaveService.Profile.ArtistPlayCounts[artist]);
     }

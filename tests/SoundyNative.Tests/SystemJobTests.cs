@@ -96,20 +96,18 @@ public class SystemJobTests
             await UpdateService.CheckForUpdatesAsync();
             Assert.Equal(("9.9.9", "9.9.9", "Fixes"), (announced, UpdateService.PendingUpdate!.Value.Version, UpdateService.PendingUpdate.Value.Notes));
 
-            var progress = new List<double>();
-            var path = await UpdateService.DownloadInstallerAsync(new Progress<double>(progress.Add), CancellationToken.None);
+            var complete = new TaskCompletionSource();
+            var path = await UpdateService.DownloadInstallerAsync(new Progress<double>(f => { if (f == 1.0) complete.TrySetResult(); }), CancellationToken.None);
             Assert.Equal(installer.Length, new FileInfo(path).Length);
             File.Delete(path);
-            await Task.Delay(100);
-            Assert.Equal(1.0, progress.Max());
+            await complete.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
             UpdateService.MarkDismissed("9.9.9", 0);
             Assert.True(UpdateService.IsDismissed("9.9.9", 0));
             Assert.False(UpdateService.IsDismissed("9.9.9", 1));
 
-            version = "1.0.2";
+            version = UpdateService.CurrentVersion;
             Assert.False((await UpdateService.CheckAsync())!.IsNewer);
-            Assert.Equal("1.0.3", UpdateService.CurrentVersion);
         }
         finally { UpdateService.UpdateAvailable -= onUpdate; }
     }
