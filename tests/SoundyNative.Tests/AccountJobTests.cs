@@ -1,8 +1,11 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using SoundyNative.Models;
 using SoundyNative.Services;
 
 namespace SoundyNative.Tests;
 
-/// <summary>VK, SoundCloud and Soundy accounts, and the onboarding sign-in path.</summary>
+/// <summary>VK, SoundCloud and Soundy accounts, the onboarding sign-in path and the creator console.</summary>
 public class AccountJobTests
 {
     [Fact]
@@ -93,5 +96,27 @@ public class AccountJobTests
         SettingsService.Settings.LinkedAccountId = "someone-else";
         Assert.False(SettingsService.IsCurrentAccountLinked());
         SettingsService.Settings.LinkedAccountId = "";
+    }
+
+    [Fact]
+    public async Task CreatorConsole_RolePresetAndBanReachTheServerForTheChosenUser()
+    {
+        using var server = await SocialJobTests.SignedInServerAsync(r => r.PathAndQuery == "/api/admin/users/u2" ? (200, "{}") : null);
+        // The console's list, as RefreshAdminUsersAsync fills it from GET /admin/users.
+        var ann = AuthService.ParseUser(JsonNode.Parse("""{"id":"u2","email":"ann@soundy.test","name":"Ann","role":"user"}""")!)!;
+        Reflect.Set(typeof(AuthService), "_adminUsers", new List<UserAccount> { ann });
+        async Task<JsonElement> NextPost(int count)
+        {
+            while (server.Requests.Count(r => r.PathAndQuery == "/api/admin/users/u2") < count) await Task.Delay(20);
+            return JsonDocument.Parse(server.Requests.Where(r => r.PathAndQuery == "/api/admin/users/u2").Last().Body).RootElement;
+        }
+
+        AuthService.ApplyRolePreset("ANN@soundy.test", "Модератор");
+        Assert.Equal("moderator", (await NextPost(1).WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("role").GetString());
+        AuthService.SetBan("ann@soundy.test", true, "spam");
+        var ban = await NextPost(2).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal((true, "spam"), (ban.GetProperty("banned").GetBoolean(), ban.GetProperty("reason").GetString()));
+        Assert.Equal(("Модератор", true), (ann.Role, ann.IsBanned));
+        Assert.All(server.Requests.Where(r => r.PathAndQuery == "/api/admin/users/u2"), r => Assert.Equal(("POST", "tok-me"), (r.Method, r.Token)));
     }
 }

@@ -1,10 +1,12 @@
+using System.IO.Pipes;
+using System.Text;
 using System.Text.Json;
 using SoundyNative.Models;
 using SoundyNative.Services;
 
 namespace SoundyNative.Tests;
 
-/// <summary>Chat and DMs, public profiles and user search, Listen Together, notifications and broadcast.</summary>
+/// <summary>Chat and DMs, public profiles and user search, Listen Together, notifications and broadcast, Discord presence.</summary>
 public class SocialJobTests
 {
     /// <summary>A local server for both the accounts host and the backend, with a signed-in user "me".</summary>
@@ -103,12 +105,12 @@ public class SocialJobTests
     {
         using var server = await SignedInServerAsync(r => r.PathAndQuery switch
         {
-            "/api/notifications/n%201/pin" => (200, "{}"),
-            "/api/notifications/n%201/comments" => (200, """{"comment":{"id":"c1","text":"nice","author":"Me"}}"""),
+            "/api/notifications/n%2F1/pin" => (200, "{}"),
+            "/api/notifications/n%2F1/comments" => (200, """{"comment":{"id":"c1","text":"nice","author":"Me"}}"""),
             "/api/notifications/broadcast" => (200, """{"notification":{"id":"n2","title":"News"}}"""),
             _ => null,
         });
-        var item = new NotificationItem { Id = "n 1", Pinned = false };
+        var item = new NotificationItem { Id = "n/1", Pinned = false };
 
         Assert.True((await NotificationService.TogglePinAsync(item.Id, !item.Pinned)).Success);
         var pin = server.Requests.Single(r => r.PathAndQuery.EndsWith("/pin"));
@@ -121,5 +123,40 @@ public class SocialJobTests
 
         Assert.True((await NotificationService.BroadcastNotificationAsync("News", "Text", pinned: true)).Success);
         Assert.Contains("\"pinned\":true", server.Requests.Single(r => r.PathAndQuery.EndsWith("/broadcast")).Body);
+    }
+
+    [Fact]
+    public async Task DiscordPresence_HandshakesWithTheClientIdThenShowsThePlayingTrack()
+    {
+        var settings = SettingsService.Settings;
+        settings.DiscordRpcEnabled = true;
+        settings.DiscordClientId = "1234567890";
+        using var discord = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        async Task<(int Opcode, JsonElement Body)> ReadFrame()
+        {
+            var header = new byte[8];
+            await discord.ReadExactlyAsync(header);
+            var body = new byte[BitConverter.ToInt32(header, 4)];
+            await discord.ReadExactlyAsync(body);
+            return (BitConverter.ToInt32(header, 0), JsonDocument.Parse(body).RootElement);
+        }
+
+        // AudioService reports the playing track; App starts the service.
+        DiscordRpcService.Update(new Track { Title = "Night  Drive", Artist = "Band" }, true, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(200));
+        DiscordRpcService.Initialize();
+        try
+        {
+            await discord.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            var (opcode, handshake) = await ReadFrame().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal((0, "1234567890"), (opcode, handshake.GetProperty("client_id").GetString()));
+            var ready = Encoding.UTF8.GetBytes("""{"cmd":"DISPATCH","evt":"READY"}""");
+            await discord.WriteAsync(BitConverter.GetBytes(1).Concat(BitConverter.GetBytes(ready.Length)).Concat(ready).ToArray());
+
+            var (activityOpcode, payload) = await ReadFrame().WaitAsync(TimeSpan.FromSeconds(5));
+            var activity = payload.GetProperty("args").GetProperty("activity");
+            Assert.Equal((1, "SET_ACTIVITY"), (activityOpcode, payload.GetProperty("cmd").GetString()));
+            Assert.Equal(("Night Drive", "Band"), (activity.GetProperty("details").GetString(), activity.GetProperty("state").GetString()));
+        }
+        finally { DiscordRpcService.Shutdown(); }
     }
 }
