@@ -549,6 +549,7 @@ public sealed class LyricsPresenter
         for (int i = 0; i < _lines.Count; i++)
         {
             var l = _lines[i];
+            if (l.Blur is { Disposed: true }) l.Blur = null;
             bool inWindow = Math.Abs(i - active) <= 5;
             if (i == active)
             {
