@@ -104,7 +104,7 @@ internal sealed class SmoothCaretTracker
 
             Canvas.SetZIndex(_caret, 999);
 
-            if (_textBox.Parent is Panel parent)
+            if (_textBox.Parent is Panel parent && parent is Grid or Canvas)
             {
                 _hostPanel = parent;
                 if (!_hostPanel.Children.Contains(_caret))
@@ -121,7 +121,7 @@ internal sealed class SmoothCaretTracker
             }
             else
             {
-                // Fallback for TextBoxes without a direct Grid/Panel parent (e.g. inside a Border)
+                // Fallback for TextBoxes without a direct Grid/Canvas parent (e.g. inside a Border or StackPanel)
                 var grid = FindVisualChild<Grid>(_textBox);
                 if (grid != null)
                 {
