@@ -82,7 +82,8 @@ public sealed partial class MainWindow
     private async Task ApplyListenRoomStateAsync(ListenTogetherService.ListenRoomState room) {
         var remote = room.Track; if (remote == null) return;
         var key = ListenTrackKey(remote);
-        var matchesCurrentTrack = _vm.CurrentTrack != null && string.Equals(key, ListenLocalTrackKey(_vm.CurrentTrack), StringComparison.Ordinal);
+        var matchesCurrentTrack = _vm.CurrentTrack != null && (string.Equals(key, ListenLocalTrackKey(_vm.CurrentTrack), StringComparison.Ordinal)
+            || (_listenRoomTrackCache.TryGetValue(ListenRoomCacheKey(remote), out var cachedTrack) && cachedTrack?.Matches(_vm.CurrentTrack) == true));
         if (!string.Equals(key, _listenRoomLastTrackKey, StringComparison.Ordinal) || !matchesCurrentTrack) {
             _listenRoomLastTrackKey = key;
             ListenRoomStatusText.Text = "Подбираю этот трек в твоём источнике…";
