@@ -274,7 +274,7 @@ public static class TrackContextMenuService
                 if (vm != null)
                 {
                     int idx = vm.CurrentTrack != null ? vm.Queue.IndexOf(vm.CurrentTrack) : -1;
-                    if (idx >= 0 && idx < vm.Queue.Count - 1) vm.Queue.Insert(idx + 1, track);
+                    if (idx >= 0 && idx < vm.Queue.Count) vm.Queue.Insert(idx + 1, track);
                     else vm.Queue.Insert(0, track);
                     MainWindow.Instance?.ShowNotificationToast("Играет следующим", track.Title);
                 }
