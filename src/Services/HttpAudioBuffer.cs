@@ -91,7 +91,8 @@ public sealed class HttpAudioBuffer : IDisposable
             var buf = new HttpAudioBuffer(url, total, mime);
             buf.StartDownloader(0, resp);
             resp = null;
-            await buf.WaitForChunkAsync(0, ct).ConfigureAwait(false);
+            try { await buf.WaitForChunkAsync(0, ct).ConfigureAwait(false); }
+            catch { buf.Dispose(); throw; }
             buf.SniffMime();
             return buf;
         }
