@@ -39,7 +39,20 @@ public static class PlaylistService
                 _playlists = JsonSerializer.Deserialize<List<Playlist>>(json) ?? new();
             }
         }
-        catch { _playlists = new(); }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"PlaylistService.Load failed: {ex}");
+            _playlists = new();
+            try
+            {
+                if (File.Exists(StoragePath))
+                    File.Copy(StoragePath, StoragePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true);
+            }
+            catch (Exception copyEx)
+            {
+                System.Diagnostics.Debug.WriteLine($"PlaylistService.Load backup failed: {copyEx}");
+            }
+        }
         PlaylistsChanged?.Invoke();
     }
 
