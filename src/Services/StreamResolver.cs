@@ -182,6 +182,8 @@ namespace SoundyNative.Services
                 return fast;
 
             var key = CacheKey(track);
+            if (string.IsNullOrEmpty(track.Id))
+                return await LookupAsync(track, key).WaitAsync(ct).ConfigureAwait(false);
             var lookup = _inFlight.GetOrAdd(key, _ => new Lazy<Task<ResolvedStream>>(() => LookupAsync(track, key)));
             // WaitAsync lets this caller stop waiting on cancellation without cancelling
             // the shared lookup for the other waiters.
