@@ -191,12 +191,13 @@ public static class SyncService
         if (!await _gate.WaitAsync(0)) return;   // уже идёт синк — эта попытка лишняя
         try
         {
+            var state = _state;
             List<Change> sending;
-            lock (_state) sending = _state.Pending.ToList();
+            lock (state) sending = state.Pending.ToList();
 
             var body = new
             {
-                since = _state.LastSeq,
+                since = state.LastSeq,
                 changes = sending.Select(c => new { col = c.Col, id = c.Id, data = c.Data, deleted = c.Deleted, modifiedAt = c.ModifiedAt })
             };
 
@@ -213,12 +214,13 @@ public static class SyncService
             long newSeq = doc.RootElement.GetProperty("seq").GetInt64();
             var remote = doc.RootElement.GetProperty("changes").EnumerateArray().Select(e => e.Clone()).ToList();
 
-            lock (_state)
+            if (!ReferenceEquals(state, _state)) return;   // аккаунт сменился за время запроса
+            lock (state)
             {
                 // Пометку «отправлено» убираем объектом: за время запроса могла прийти новая версия того
                 // же трека, и удалять по col+id было бы потерей данных (вернулось бы старое значение)
-                _state.Pending.RemoveAll(p => sending.Any(s => ReferenceEquals(s, p)));
-                _state.LastSeq = newSeq;
+                state.Pending.RemoveAll(p => sending.Any(s => ReferenceEquals(s, p)));
+                state.LastSeq = newSeq;
             }
 
             // Применяем всё на UI-потоке — оно обновляет коллекции и связанный с ними UI
