@@ -103,10 +103,13 @@ public sealed partial class MainWindow : Window
         AlbumShowcaseMeta.Text = string.IsNullOrWhiteSpace(album.ReleaseDate) ? "Альбом" : album.ReleaseDate + " • альбом";
 
         AlbumShowcaseTracklist.Children.Clear();
+        _currentAlbumTracks = new List<Track>();
 
         try
         {
             var results = await MusicApiService.SearchAsync(album.Artist + " " + album.Title, "all");
+            if (!ReferenceEquals(_selectedBrowserAlbum, album)) return;
+            AlbumShowcaseTracklist.Children.Clear();
             if (results.Count == 0)
             {
                 results = new List<Track> { album };
