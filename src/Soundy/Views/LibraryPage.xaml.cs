@@ -114,6 +114,7 @@ namespace SoundyNative.Views
             if (sender is Button btn)
             {
                 _activeTab = btn.Tag as string ?? "All";
+                btn.Background = new SolidColorBrush(Colors.White); btn.Foreground = new SolidColorBrush(Colors.Black); btn.BorderThickness = new Thickness(0);
                 RefreshLibraryContent();
             }
         }
