@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Runtime.CompilerServices;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -16,6 +17,7 @@ namespace SoundyNative.Controls;
 
 public sealed class SoundyContextMenu
 {
+    private static readonly ConditionalWeakTable<IconElement, ContentPresenter> IconHosts = new();
     private readonly Popup _popup = new() { IsLightDismissEnabled = true };
     private readonly StackPanel _itemsPanel = new()
     {
@@ -170,14 +172,17 @@ public sealed class SoundyContextMenu
 
         if (icon is not null)
         {
-            grid.Children.Add(new ContentPresenter
+            if (IconHosts.TryGetValue(icon, out ContentPresenter? previousHost)) previousHost.Content = null;
+            var iconHost = new ContentPresenter
             {
                 Content = icon,
                 Width = 17,
                 Height = 17,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
-            });
+            };
+            IconHosts.AddOrUpdate(icon, iconHost);
+            grid.Children.Add(iconHost);
         }
 
         var label = new TextBlock
