@@ -374,15 +374,8 @@ public partial class Track : IEquatable<Track>
 
     public override bool Equals(object? obj) => obj is Track track && Matches(track);
 
-    public override int GetHashCode()
-    {
-        if (!string.IsNullOrWhiteSpace(Id))
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(Id);
-        
-        var titleHash = !string.IsNullOrWhiteSpace(Title) ? StringComparer.OrdinalIgnoreCase.GetHashCode(Title.Trim()) : 0;
-        var artistHash = !string.IsNullOrWhiteSpace(Artist) ? StringComparer.OrdinalIgnoreCase.GetHashCode(Artist.Trim()) : 0;
-        return HashCode.Combine(titleHash, artistHash);
-    }
+    // Matches сравнивает по id или по названию и исполнителю: у равных треков может не совпасть ни то, ни другое, поэтому хеш у всех один.
+    public override int GetHashCode() => 0;
 
     public string Id { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
