@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using SoundyNative.Models;
 using Windows.Devices.Enumeration;
+using Windows.Foundation;
 using Windows.Media.Core;
 using Windows.Media.Devices;
 using Windows.Media.Playback;
@@ -19,6 +20,8 @@ namespace SoundyNative.Services
         private MediaPlayer _mediaPlayer;
         private MediaPlayer _crossfadePlayer;
         private MediaPlayer _crossfadeOutgoingPlayer;
+        private TypedEventHandler<MediaPlayer, object> _mediaOpenedHandler;
+        private TypedEventHandler<MediaPlayer, MediaPlayerFailedEventArgs> _mediaFailedHandler;
         private PlaybackSource _crossfadeOutgoingSource;
         private PlaybackSource _crossfadeNextSource;
         private CancellationTokenSource _crossfadeCts;
@@ -128,8 +131,9 @@ namespace SoundyNative.Services
                 // Events arrive on unspecified threads.
                 _mediaPlayer.MediaEnded += (s, e) => HandleMediaEnded(s);
 
-                _mediaPlayer.MediaOpened += (s, e) =>
+                _mediaPlayer.MediaOpened += _mediaOpenedHandler = (s, e) =>
                 {
+                    if (s != _mediaPlayer) return;
                     long session = Interlocked.Read(ref _sourceSession);
                     if (!IsCurrent(session)) return;
                     LogTiming(session, "MediaOpened");
@@ -169,7 +173,7 @@ namespace SoundyNative.Services
                     });
                 };
 
-                _mediaPlayer.MediaFailed += (s, e) =>
+                _mediaPlayer.MediaFailed += _mediaFailedHandler = (s, e) =>
                 {
                     long session = Interlocked.Read(ref _sourceSession);
 
@@ -414,6 +418,8 @@ namespace SoundyNative.Services
                     _crossfadePlayer = created;
                     _crossfadeNextSource = staged;
                     created.MediaEnded += (s, e) => HandleMediaEnded(created);
+                    if (_mediaOpenedHandler != null) created.MediaOpened += _mediaOpenedHandler;
+                    if (_mediaFailedHandler != null) created.MediaFailed += _mediaFailedHandler;
                     created.MediaOpened += (s, e) => _dispatcher?.TryEnqueue(() =>
                     {
                         if (generation != Interlocked.Read(ref _crossfadeGeneration) || _crossfadePlayer != created || !_crossfadePending) return;
