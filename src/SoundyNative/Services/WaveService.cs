@@ -517,9 +517,12 @@ public static class WaveService
         var seenWave = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var byArtist = new Dictionary<string, List<SoundyNative.Models.Track>>(StringComparer.OrdinalIgnoreCase);
 
-        void AddCandidate(SoundyNative.Models.Track t, string seedArt)
+        void AddCandidate(SoundyNative.Models.Track t, string seedArt, bool allowPlayed = false)
         {
-            if (!ShouldKeepTrack(t, playedIds, playedTitles, playedArtistTitles))
+            if (!ShouldKeepTrack(t,
+                    allowPlayed ? new HashSet<string>() : playedIds,
+                    allowPlayed ? new HashSet<string>() : playedTitles,
+                    allowPlayed ? new HashSet<string>() : playedArtistTitles))
                 return;
 
             string normArtist = NormalizeKey(t.Artist);
@@ -584,7 +587,7 @@ public static class WaveService
                 var favoriteSeeds = SoundyNative.ViewModels.MainViewModel.Instance?.LikedTracks.ToList()
                     ?? new List<SoundyNative.Models.Track>();
                 foreach (var t in favoriteSeeds.OrderBy(_ => rand.Next()).Take(10))
-                    AddCandidate(t, t.Artist ?? "");
+                    AddCandidate(t, t.Artist ?? "", true);
             }
             catch { }
         }
