@@ -697,7 +697,7 @@ public partial class MainViewModel : ObservableObject {
     }
 
     public void PlayPlaylist(Playlist p) {
-        if (p.Tracks.Count > 0) {
+        if (p.Tracks?.Count > 0) {
             SelectedPlaylist = p;
             IsWaveActive = false;
             Queue.Clear();
@@ -707,7 +707,7 @@ public partial class MainViewModel : ObservableObject {
     }
 
     public void ShufflePlaylist(Playlist p) {
-        if (p.Tracks.Count > 0) {
+        if (p.Tracks?.Count > 0) {
             SelectedPlaylist = p;
             IsWaveActive = false;
             IsShuffle = true;
