@@ -27,6 +27,15 @@ public sealed partial class ProfilePage : Page
         {
             TxtDisplayName.Text = "Гость";
             TxtUsername.Text = "Войдите в аккаунт Soundy";
+            TxtBio.Text = "";
+            TxtPresence.Text = "";
+            AvatarBrush.ImageSource = null;
+            ImgBanner.Source = null;
+            BadgesHost.Children.Clear();
+            EditName.Text = "";
+            EditUsername.Text = "";
+            EditBio.Text = "";
+            EditStatus.Text = "";
             return;
         }
         TxtDisplayName.Text = user.DisplayLabel;
