@@ -218,6 +218,7 @@ namespace SoundyNative
             }
 
             _lastLyricsTrackId = trackId;
+            _currentLyrics = null;
             if (FsLyricsStatusPanel != null)
             {
                 FsLyricsStatusPanel.Visibility = Visibility.Collapsed;
@@ -480,6 +481,7 @@ namespace SoundyNative
             }
 
             _lastLyricsTrackId = trackId;
+            _currentLyrics = null;
             if (InWindowLyricsStatusPanel != null)
             {
                 InWindowLyricsStatusPanel.Visibility = Visibility.Collapsed;
