@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
             }
             storyboard.Completed += (_, _) =>
             {
-                if (ChatDrawerOverlay is not null) ChatDrawerOverlay.Visibility = Visibility.Collapsed;
+                if (!_isChatDrawerOpen && ChatDrawerOverlay is not null) ChatDrawerOverlay.Visibility = Visibility.Collapsed;
             };
             storyboard.Children.Add(slideAnim);
             storyboard.Begin();
