@@ -72,6 +72,14 @@ public sealed partial class SettingsPage : Page
         AuthService.UserChanged += onUser;
         Action onVkState = () => DispatcherQueue?.TryEnqueue(UpdateVkStatus);
         VkAuthService.StateChanged += onVkState;
+        Loaded += (s, e) =>
+        {
+            AuthService.UserChanged -= onUser;
+            AuthService.UserChanged += onUser;
+            VkAuthService.StateChanged -= onVkState;
+            VkAuthService.StateChanged += onVkState;
+            UpdateAccountCard();
+        };
 
         Unloaded += (s, e) => { 
             AuthService.UserChanged -= onUser; 
@@ -94,6 +102,12 @@ public sealed partial class SettingsPage : Page
 
         ZapretService.StateChanged += OnZapretStateChanged;
         Unloaded += (s, e) => ZapretService.StateChanged -= OnZapretStateChanged;
+        Loaded += (s, e) =>
+        {
+            ZapretService.StateChanged -= OnZapretStateChanged;
+            ZapretService.StateChanged += OnZapretStateChanged;
+            UpdateZapretStatusUi();
+        };
 
         _isInitializing = false;
         ShowCategory("Home");
