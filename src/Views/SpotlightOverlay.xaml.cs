@@ -985,7 +985,7 @@ namespace SoundyNative.Views
 
         private void OpenSearchAlbum(SoundyNative.Models.Album album)
         {
-            var albumTracks = _cachedTracks.Where(t => t.Album.Equals(album.Title, StringComparison.OrdinalIgnoreCase) && t.Artist.Equals(album.Artist, StringComparison.OrdinalIgnoreCase)).ToList();
+            var albumTracks = _cachedTracks.Where(t => string.Equals((t.Album ?? string.Empty).Trim(), album.Title, StringComparison.OrdinalIgnoreCase) && string.Equals((t.Artist ?? string.Empty).Trim(), album.Artist, StringComparison.OrdinalIgnoreCase)).ToList();
             if (albumTracks.Count == 0)
             {
                 MainWindow.Instance?.ShowNotificationToast("Альбом", "В поиске не осталось треков этого альбома. Попробуйте уточнить запрос.");
