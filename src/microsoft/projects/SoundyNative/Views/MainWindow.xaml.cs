@@ -307,7 +307,9 @@ public sealed partial class MainWindow : Window
                 var rlower = parts[2].ToLowerInvariant();
                 var preset = rlower == "owner" || rlower == "владелец" ? "Владелец" :
                              rlower == "admin" || rlower == "админ" || rlower == "администратор" ? "Администратор" :
-                             rlower == "модер" || rlower == "mod" || rlower == "модератор" ? "Модератор" : "Пользователь";
+                             rlower == "модер" || rlower == "mod" || rlower == "модератор" ? "Модератор" :
+                             rlower == "user" || rlower == "пользователь" ? "Пользователь" : null;
+                if (preset == null) { AppendTerminalLog("Использование: /role <пользователь> <owner|admin|mod|user>"); return; }
                 AuthService.ApplyRolePreset(userRo.Email, preset);
                 RefreshSelectedAdminUser();
                 PopulateAdminAccountsList(AdminUserSearchBox.Text);
