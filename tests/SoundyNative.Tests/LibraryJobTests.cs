@@ -108,5 +108,12 @@ public class LibraryJobTests
         PlaylistService.Delete(playlist.Id);
         PlaylistService.Load();
         Assert.DoesNotContain(PlaylistService.GetAllPlaylists(), p => p.Id == playlist.Id);
+
+        // A playlists file that cannot be read is kept aside before the next save writes over it.
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soundy", "playlists.json");
+        File.WriteAllText(file, "[{\"Title\":");
+        PlaylistService.Load();
+        PlaylistService.Save();
+        Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(file)!, "playlists.json.*.bak"), f => File.ReadAllText(f) == "[{\"Title\":");
     }
 }

@@ -17,6 +17,7 @@ public class ModelsTests
         var byName = new Track { Title = " Song ", Artist = "BAND" };
         Assert.True(byName.Equals(new Track { Title = "song", Artist = "band" }));
         Assert.Equal(byName.GetHashCode(), new Track { Title = "song", Artist = "band" }.GetHashCode());
+        Assert.Single(new HashSet<Track> { new() { Id = "yt:1", Title = "Song", Artist = "Band" }, new() { Id = "sc:2", Title = "Song", Artist = "Band" } });
         Assert.False(byName.Matches(new Track { Title = "song", Artist = "another" }));
         Assert.False(a.Matches(null));
     }

@@ -26,7 +26,7 @@ public class PlaybackJobTests
     }
 
     [Fact]
-    public void PlayTrack_ResolvesThroughTheBackendAtTheChosenQuality()
+    public async Task PlayTrack_ResolvesThroughTheBackendAtTheChosenQuality()
     {
         MusicApiService.BaseUrl = "http://127.0.0.1:9";
         var quality = SettingsService.Settings.AudioQuality;
@@ -46,6 +46,14 @@ public class PlaybackJobTests
             File.WriteAllBytes(file, new byte[4]);
             Assert.True(StreamResolver.TryResolveFast(new Track { Id = "local_1", AudioUrl = file })!.IsLocal);
             Assert.Null(StreamResolver.TryResolveFast(new Track { Id = "x2", AudioUrl = "https://example.org/page" }));
+
+            // Two tracks without an id, resolved at once (the current one and the prefetched next), each get their own stream.
+            using var server = new LocalServer(r => (200, r.PathAndQuery.Contains("One")
+                ? """[{"title":"One","url":"https://cdn.example/one.mp3"}]"""
+                : """[{"title":"Two","url":"https://cdn.example/two.mp3"}]"""));
+            MusicApiService.BaseUrl = server.Url;
+            var both = await Task.WhenAll(new[] { "One", "Two" }.Select(t => StreamResolver.ResolveAsync(new Track { Title = t, Artist = "Band" }, CancellationToken.None)));
+            Assert.Equal(new[] { "https://cdn.example/one.mp3", "https://cdn.example/two.mp3" }, both.Select(s => s.Url));
         }
         finally { SettingsService.Settings.AudioQuality = quality; }
     }
