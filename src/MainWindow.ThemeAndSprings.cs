@@ -147,16 +147,16 @@ public sealed partial class MainWindow : Window
             if (tr == null) { tr = new TranslateTransform(); grp.Children.Add(tr); }
             return (sc, ro, tr);
         }
-        if (elem.RenderTransform is ScaleTransform existing1)
+        if (elem.RenderTransform is ScaleTransform existingScale)
         {
             // Already a ScaleTransform — upgrade to group that also has Rotate+Translate
             var grp2 = new TransformGroup();
-            grp2.Children.Add(existing1);
+            grp2.Children.Add(existingScale);
             var ro2 = new RotateTransform(); grp2.Children.Add(ro2);
             var tr2 = new TranslateTransform(); grp2.Children.Add(tr2);
             elem.RenderTransform = grp2;
             elem.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
-            return (existing1, ro2, tr2);
+            return (existingScale, ro2, tr2);
         }
         if (elem.RenderTransform is RotateTransform existingRot)
         {

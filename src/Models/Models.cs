@@ -343,7 +343,7 @@ public class AlternateVersion
     [JsonPropertyName("artist")] public string? Artist { get; set; }
     [JsonPropertyName("deezer_url")] public string? DeezerUrl { get; set; }
     [JsonPropertyName("download_url")] public string? DownloadUrl { get; set; }
-    [JsonPropertyName("ffmpeg_url")] public string? FprintUrl { get; set; }
+    [JsonPropertyName("ffmpeg_url")] public string? FfmpegUrl { get; set; }
     [JsonPropertyName("cover_url")] public string? CoverUrl { get; set; }
     [JsonPropertyName("duration_ms")] public long? DurationMs { get; set; }
 }

@@ -191,7 +191,7 @@ namespace SoundyNative.Views
 
         private FrameworkElement CreateArtistCard(ArtistCardInfo a)
         {
-            var photo = CoverCacheService.NewCover(a.Img, 214, Stretch.UniformToFill, true);
+            var photo = CoverCacheService.NewCover(a.Img, (int)ArtistW, Stretch.UniformToFill, true);
             photo.Width = ArtistW; photo.Height = ArtistH;
             var zoom = new ScaleTransform { CenterX = ArtistW / 2, CenterY = ArtistH / 2 };
             photo.RenderTransform = zoom;
@@ -380,8 +380,8 @@ namespace SoundyNative.Views
             TrackFormatBadge.AddFlac(coverGrid, t);
             TrackFormatBadge.AddAi(coverGrid, t);
             var dt = HomeFeedService.ReleaseLabel(t);
-            var artistTb2 = new TextBlock { Text = t.Artist, Foreground = new SolidColorBrush(Color.FromArgb(255,161,161,166)), FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
-            SoundyNative.Controls.ArtistNavigation.SetIsEnabled(artistTb2, true);
+            var artistTb = new TextBlock { Text = t.Artist, Foreground = new SolidColorBrush(Color.FromArgb(255,161,161,166)), FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+            SoundyNative.Controls.ArtistNavigation.SetIsEnabled(artistTb, true);
             var meta = new StackPanel
             {
                 Spacing = 2,
@@ -391,7 +391,7 @@ namespace SoundyNative.Views
                         Foreground = new SolidColorBrush(Colors.White), FontSize = 13.5,
                         FontWeight = Microsoft.UI.Text.FontWeights.Medium,
                         TextTrimming = TextTrimming.CharacterEllipsis },
-                    artistTb2,
+                    artistTb,
                     new TextBlock { Text = dt ?? "",
                         Foreground = new SolidColorBrush(Color.FromArgb(255,110,110,115)), FontSize = 11.5 },
                 },

@@ -355,19 +355,19 @@ namespace SoundyNative.Views
             bool english = LocalizationService.CurrentLanguage == "EN";
             PlaylistTracksHeading.Text = english ? "Tracks" : "Треки";
 
-            var russian = new[]
+            var russianOptions = new[]
             {
                 "порядок плейлиста", "название · а—я", "название · я—а",
                 "исполнитель · а—я", "исполнитель · я—а", "альбом · а—я",
                 "альбом · я—а", "длительность · короче", "длительность · длиннее"
             };
-            var english_options = new[]
+            var englishOptions = new[]
             {
                 "playlist order", "title · a—z", "title · z—a",
                 "artist · a—z", "artist · z—a", "album · a—z",
                 "album · z—a", "duration · shortest", "duration · longest"
             };
-            var options = english ? english_options : russian;
+            var options = english ? englishOptions : russianOptions;
             for (int i = 0; i < Math.Min(TrackSortCombo.Items.Count, options.Length); i++)
             {
                 if (TrackSortCombo.Items[i] is ComboBoxItem item)

@@ -279,37 +279,37 @@ public sealed partial class SettingsPage : Page
 
     private void UpdateSettingsHomeLanguage()
     {
-        bool russian = LocalizationService.CurrentLanguage == "EN";
-        SettingsHomeTitle.Text = russian ? "Settings" : "Настройки";
-        SettingsHomeSubtitle.Text = russian ? "Everything for your music and soundy, in one place" : "Всё для музыки и soundy — в одном месте";
-        SettingsHomeProfileHeader.Text = russian ? "Profile" : "Профиль";
-        SettingsHomeAppHeader.Text = russian ? "App" : "Приложение";
-        SettingsHomeAudioHeader.Text = russian ? "Music & sound" : "Музыка и звук";
-        SettingsHomeInterfaceHeader.Text = russian ? "Interface" : "Интерфейс";
-        SettingsHomeServicesHeader.Text = russian ? "Services & connection" : "Сервисы и подключение";
-        SettingsHomeDataHeader.Text = russian ? "Data & privacy" : "Данные и приватность";
+        bool english = LocalizationService.CurrentLanguage == "EN";
+        SettingsHomeTitle.Text = english ? "Settings" : "Настройки";
+        SettingsHomeSubtitle.Text = english ? "Everything for your music and soundy, in one place" : "Всё для музыки и soundy — в одном месте";
+        SettingsHomeProfileHeader.Text = english ? "Profile" : "Профиль";
+        SettingsHomeAppHeader.Text = english ? "App" : "Приложение";
+        SettingsHomeAudioHeader.Text = english ? "Music & sound" : "Музыка и звук";
+        SettingsHomeInterfaceHeader.Text = english ? "Interface" : "Интерфейс";
+        SettingsHomeServicesHeader.Text = english ? "Services & connection" : "Сервисы и подключение";
+        SettingsHomeDataHeader.Text = english ? "Data & privacy" : "Данные и приватность";
 
-        SettingsHomeGeneralLabel.Text = russian ? "General" : "Основные";
-        SettingsHomePlaybackLabel.Text = russian ? "Playback" : "Воспроизведение";
-        SettingsHomeEqualizerLabel.Text = russian ? "Equalizer" : "Эквалайзер";
-        SettingsHomeWaveLabel.Text = russian ? "My wave" : "Моя волна";
-        SettingsHomeStorageLabel.Text = russian ? "Data and backups" : "Данные и резервные копии";
-        SettingsHomeAboutLabel.Text = russian ? "Version and updates" : "Версия и обновления";
-        SettingsHomeAppearanceLabel.Text = russian ? "Appearance" : "Внешний вид";
-        SettingsHomeScreenLabel.Text = russian ? "Home screen" : "Главный экран";
-        SettingsHomeDockLabel.Text = russian ? "Player, window and dock" : "Плеер, окно и dock";
-        SettingsHomeEffectsLabel.Text = russian ? "Animations and effects" : "Анимации и эффекты";
-        SettingsHomeShortcutsLabel.Text = russian ? "Keyboard shortcuts" : "Сочетания клавиш";
-        SettingsHomeServicesLabel.Text = russian ? "Music services" : "Музыкальные сервисы";
-        SettingsHomeNetworkLabel.Text = russian ? "Network and proxy" : "Сеть и прокси";
-        SettingsHomeOutputDeviceLabel.Text = russian ? "Audio output" : "Устройство вывода";
-        SettingsHomeNotificationsLabel.Text = russian ? "Notifications" : "Уведомления";
-        SettingsHomePrivacyLabel.Text = russian ? "Privacy and history" : "Приватность и история";
-        SettingsHomeIntegrationsLabel.Text = russian ? "Integrations" : "Интеграции";
-        SettingsHomeStartupLabel.Text = russian ? "Windows startup" : "Запуск windows";
+        SettingsHomeGeneralLabel.Text = english ? "General" : "Основные";
+        SettingsHomePlaybackLabel.Text = english ? "Playback" : "Воспроизведение";
+        SettingsHomeEqualizerLabel.Text = english ? "Equalizer" : "Эквалайзер";
+        SettingsHomeWaveLabel.Text = english ? "My wave" : "Моя волна";
+        SettingsHomeStorageLabel.Text = english ? "Data and backups" : "Данные и резервные копии";
+        SettingsHomeAboutLabel.Text = english ? "Version and updates" : "Версия и обновления";
+        SettingsHomeAppearanceLabel.Text = english ? "Appearance" : "Внешний вид";
+        SettingsHomeScreenLabel.Text = english ? "Home screen" : "Главный экран";
+        SettingsHomeDockLabel.Text = english ? "Player, window and dock" : "Плеер, окно и dock";
+        SettingsHomeEffectsLabel.Text = english ? "Animations and effects" : "Анимации и эффекты";
+        SettingsHomeShortcutsLabel.Text = english ? "Keyboard shortcuts" : "Сочетания клавиш";
+        SettingsHomeServicesLabel.Text = english ? "Music services" : "Музыкальные сервисы";
+        SettingsHomeNetworkLabel.Text = english ? "Network and proxy" : "Сеть и прокси";
+        SettingsHomeOutputDeviceLabel.Text = english ? "Audio output" : "Устройство вывода";
+        SettingsHomeNotificationsLabel.Text = english ? "Notifications" : "Уведомления";
+        SettingsHomePrivacyLabel.Text = english ? "Privacy and history" : "Приватность и история";
+        SettingsHomeIntegrationsLabel.Text = english ? "Integrations" : "Интеграции";
+        SettingsHomeStartupLabel.Text = english ? "Windows startup" : "Запуск windows";
 
         if (AuthService.Current is null)
-            SettingsHomeProfileDescription.Text = russian ? "Sign in and manage your account" : "Вход и управление аккаунтом";
+            SettingsHomeProfileDescription.Text = english ? "Sign in and manage your account" : "Вход и управление аккаунтом";
     }
 
     private void SettingsDashboardGrid_SizeChanged(object sender, Microsoft.UI.Xaml.SizeChangedEventArgs e)
@@ -339,78 +339,78 @@ public sealed partial class SettingsPage : Page
 
     private void UpdateAdditionalSettingsLanguage()
     {
-        bool russian = LocalizationService.CurrentLanguage == "EN";
-        OutputDeviceIntro.Text = russian
+        bool english = LocalizationService.CurrentLanguage == "EN";
+        OutputDeviceIntro.Text = english
             ? "Choose the device soundy uses for audio output. the system default follows windows routing."
             : "Выберите устройство для звука soundy. системный вариант следует настройке windows.";
-        OutputDeviceTitle.Text = russian ? "Output device" : "Устройство вывода";
-        RefreshAudioDevicesText.Text = russian ? "Refresh devices" : "Обновить список";
+        OutputDeviceTitle.Text = english ? "Output device" : "Устройство вывода";
+        RefreshAudioDevicesText.Text = english ? "Refresh devices" : "Обновить список";
         if (OutputDeviceCombo.Items.Count > 0 && OutputDeviceCombo.Items[0] is ComboBoxItem defaultItem)
-            defaultItem.Content = russian ? "Windows default" : "По умолчанию windows";
+            defaultItem.Content = english ? "Windows default" : "По умолчанию windows";
 
-        NotificationsIntro.Text = russian
+        NotificationsIntro.Text = english
             ? "Control soundy messages about playback and actions."
             : "Управляйте сообщениями soundy о воспроизведении и действиях.";
-        TestNotificationButtonText.Text = russian ? "Show test" : "Показать тест";
-        NotificationTestStatus.Text = russian ? "A test confirms that in-app notifications are visible." : "Проверка покажет, как выглядят сообщения приложения.";
+        TestNotificationButtonText.Text = english ? "Show test" : "Показать тест";
+        NotificationTestStatus.Text = english ? "A test confirms that in-app notifications are visible." : "Проверка покажет, как выглядят сообщения приложения.";
 
-        PrivacyIntro.Text = russian
+        PrivacyIntro.Text = english
             ? "Listening history is stored locally for recently played and can sync with your account."
             : "История хранится локально для раздела «недавно прослушано» и может синхронизироваться с аккаунтом.";
-        ClearListeningHistoryText.Text = russian ? "Clear listening history" : "Очистить историю";
+        ClearListeningHistoryText.Text = english ? "Clear listening history" : "Очистить историю";
 
-        IntegrationsIntro.Text = russian
+        IntegrationsIntro.Text = english
             ? "Connect soundy with apps you already use."
             : "Свяжите soundy с приложениями, которые уже используете.";
-        OpenCommunityButtonText.Text = russian ? "Open soundy community" : "Открыть сообщество soundy";
+        OpenCommunityButtonText.Text = english ? "Open soundy community" : "Открыть сообщество soundy";
 
-        StartupIntro.Text = russian
+        StartupIntro.Text = english
             ? "Choose whether soundy starts automatically when you sign in to windows."
             : "Выберите, запускать ли soundy автоматически при входе в windows.";
-        TxtGeneralStartupTitle.Text = russian ? "Launch soundy at sign-in" : "Запускать вместе с windows";
+        TxtGeneralStartupTitle.Text = english ? "Launch soundy at sign-in" : "Запускать вместе с windows";
         LaunchAtStartupStatus.Text = LaunchAtStartupSwitch.IsOn
-            ? (russian ? "Soundy will open when you sign in to windows" : "Soundy откроется при входе в windows")
-            : (russian ? "Soundy will start when you open it" : "Soundy будет запускаться только вручную");
+            ? (english ? "Soundy will open when you sign in to windows" : "Soundy откроется при входе в windows")
+            : (english ? "Soundy will start when you open it" : "Soundy будет запускаться только вручную");
     }
 
     private void UpdateGeneralSettingsLanguage()
     {
-        bool russian = LocalizationService.CurrentLanguage == "EN";
+        bool english = LocalizationService.CurrentLanguage == "EN";
 
-        TxtGeneralAppearanceHeading.Text = russian ? "Appearance" : "Внешний вид";
-        TxtGeneralThemeTitle.Text = russian ? "Theme" : "Тема";
-        TxtGeneralThemeDesc.Text = russian ? "Match the interface to your display and lighting" : "Подстройте интерфейс под освещение и экран";
-        TxtGeneralAccentTitle.Text = russian ? "Accent color" : "Акцентный цвет";
-        TxtGeneralAccentDesc.Text = russian ? "Used for active buttons, sliders and selection" : "Цвет активных кнопок, ползунков и выделения";
-        TxtGeneralScaleTitle.Text = russian ? "Interface scale" : "Масштаб интерфейса";
-        TxtGeneralScaleDesc.Text = russian ? "Applies immediately, without restarting" : "Меняет размер элементов сразу, без перезапуска";
+        TxtGeneralAppearanceHeading.Text = english ? "Appearance" : "Внешний вид";
+        TxtGeneralThemeTitle.Text = english ? "Theme" : "Тема";
+        TxtGeneralThemeDesc.Text = english ? "Match the interface to your display and lighting" : "Подстройте интерфейс под освещение и экран";
+        TxtGeneralAccentTitle.Text = english ? "Accent color" : "Акцентный цвет";
+        TxtGeneralAccentDesc.Text = english ? "Used for active buttons, sliders and selection" : "Цвет активных кнопок, ползунков и выделения";
+        TxtGeneralScaleTitle.Text = english ? "Interface scale" : "Масштаб интерфейса";
+        TxtGeneralScaleDesc.Text = english ? "Applies immediately, without restarting" : "Меняет размер элементов сразу, без перезапуска";
 
-        TxtGeneralBehaviorHeading.Text = russian ? "Behavior" : "Поведение";
-        TxtGeneralAnimationsTitle.Text = russian ? "Smooth animations" : "Плавные анимации";
-        TxtGeneralAnimationsDesc.Text = russian ? "Screen transitions and scrolling" : "Переходы между экранами и прокрутка";
-        TxtGeneralTipsTitle.Text = russian ? "Built-in tips" : "Встроенные подсказки";
-        TxtGeneralTipsDesc.Text = russian ? "Short explanations for key features" : "Короткие объяснения ключевых функций";
-        TxtGeneralCompactTitle.Text = russian ? "Compact mode" : "Компактный режим";
-        TxtGeneralCompactDesc.Text = russian ? "Tighter spacing and denser controls" : "Меньше отступы и плотнее размещение элементов";
-        TxtGeneralStartupTitle.Text = russian ? "Launch at sign-in" : "Запускать вместе с windows";
+        TxtGeneralBehaviorHeading.Text = english ? "Behavior" : "Поведение";
+        TxtGeneralAnimationsTitle.Text = english ? "Smooth animations" : "Плавные анимации";
+        TxtGeneralAnimationsDesc.Text = english ? "Screen transitions and scrolling" : "Переходы между экранами и прокрутка";
+        TxtGeneralTipsTitle.Text = english ? "Built-in tips" : "Встроенные подсказки";
+        TxtGeneralTipsDesc.Text = english ? "Short explanations for key features" : "Короткие объяснения ключевых функций";
+        TxtGeneralCompactTitle.Text = english ? "Compact mode" : "Компактный режим";
+        TxtGeneralCompactDesc.Text = english ? "Tighter spacing and denser controls" : "Меньше отступы и плотнее размещение элементов";
+        TxtGeneralStartupTitle.Text = english ? "Launch at sign-in" : "Запускать вместе с windows";
         LaunchAtStartupStatus.Text = LaunchAtStartupSwitch.IsOn
-            ? (russian ? "Soundy will open when you sign in to windows" : "Soundy откроется при входе в windows")
-            : (russian ? "Soundy will start when you open it" : "Soundy будет запускаться только вручную");
+            ? (english ? "Soundy will open when you sign in to windows" : "Soundy откроется при входе в windows")
+            : (english ? "Soundy will start when you open it" : "Soundy будет запускаться только вручную");
 
-        TxtGeneralLanguageHeading.Text = russian ? "Language & region" : "Язык и регион";
-        TxtGeneralLanguageTitle.Text = russian ? "Interface language" : "Язык интерфейса";
-        TxtGeneralLanguageDesc.Text = russian ? "Language used for menus and controls" : "Язык меню и элементов управления";
+        TxtGeneralLanguageHeading.Text = english ? "Language & region" : "Язык и регион";
+        TxtGeneralLanguageTitle.Text = english ? "Interface language" : "Язык интерфейса";
+        TxtGeneralLanguageDesc.Text = english ? "Language used for menus and controls" : "Язык меню и элементов управления";
 
-        TxtGeneralRecommendationsHeading.Text = russian ? "My wave" : "Моя волна";
-        TxtWaveLanguageTitle.Text = russian ? "Recommendation language" : "Язык рекомендаций";
-        TxtWaveLanguageDesc.Text = russian ? "Filter new my wave tracks by the language of their titles" : "Фильтрует новые треки в моей волне по языку названия";
+        TxtGeneralRecommendationsHeading.Text = english ? "My wave" : "Моя волна";
+        TxtWaveLanguageTitle.Text = english ? "Recommendation language" : "Язык рекомендаций";
+        TxtWaveLanguageDesc.Text = english ? "Filter new my wave tracks by the language of their titles" : "Фильтрует новые треки в моей волне по языку названия";
 
-        string[] themeOptions = russian ? new[] { "oled black", "dark", "light", "system", "rose black" } : new[] { "oled-чёрный", "тёмная", "светлая", "системная", "rose black" };
+        string[] themeOptions = english ? new[] { "oled black", "dark", "light", "system", "rose black" } : new[] { "oled-чёрный", "тёмная", "светлая", "системная", "rose black" };
         for (int index = 0; index < Math.Min(ThemeCombo.Items.Count, themeOptions.Length); index++)
             if (ThemeCombo.Items[index] is ComboBoxItem item)
                 item.Content = themeOptions[index];
 
-        string[] waveLanguageOptions = russian ? new[] { "russian (ru)", "non-russian", "any language" } : new[] { "русский (ru)", "не русский", "любой язык" };
+        string[] waveLanguageOptions = english ? new[] { "english (ru)", "non-english", "any language" } : new[] { "русский (ru)", "не русский", "любой язык" };
         for (int index = 0; index < Math.Min(WaveLanguageCombo.Items.Count, waveLanguageOptions.Length); index++)
             if (WaveLanguageCombo.Items[index] is ComboBoxItem item)
                 item.Content = waveLanguageOptions[index];
@@ -418,9 +418,9 @@ public sealed partial class SettingsPage : Page
 
     private void UpdateServicesSettingsLanguage()
     {
-        bool russian = LocalizationService.CurrentLanguage == "EN";
-        TxtSocialIntegrationsHeading.Text = russian ? "Social integrations" : "Социальные интеграции";
-        TxtDiscordPresenceTitle.Text = russian ? "Listening status in discord" : "Статус прослушивания в discord";
-        TxtDiscordPresenceDesc.Text = russian ? "Show the track currently playing on your discord profile" : "Показывать в профиле discord трек, который сейчас играет";
+        bool english = LocalizationService.CurrentLanguage == "EN";
+        TxtSocialIntegrationsHeading.Text = english ? "Social integrations" : "Социальные интеграции";
+        TxtDiscordPresenceTitle.Text = english ? "Listening status in discord" : "Статус прослушивания в discord";
+        TxtDiscordPresenceDesc.Text = english ? "Show the track currently playing on your discord profile" : "Показывать в профиле discord трек, который сейчас играет";
     }
 }
