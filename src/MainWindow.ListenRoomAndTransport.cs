@@ -28,7 +28,6 @@ using SoundyNative.Models;
 using SoundyNative.Services;
 using SoundyNative.Controls;
 using Path = System.IO.Path;
-using MicaAlt = Microsoft.UI.Xaml.Media.MicaBackdrop;
 using DesktopAcrylicBackdrop = Microsoft.UI.Xaml.Media.DesktopAcrylicBackdrop;
 
 namespace SoundyNative;
@@ -235,8 +234,7 @@ public sealed partial class MainWindow
         var flyout = new SoundyContextMenu { Placement = Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedLeft };
         foreach (var speed in new[] { ("0.5× · Медленно", "0.5"), ("0.75×", "0.75"), ("1× · Обычно", "1.0"), ("1.25×", "1.25"), ("1.5×", "1.5"), ("2× · Быстро", "2.0") })
         {
-            var itemValue = speed.Item2;
-            var item = new SoundyContextMenuItem { Text = speed.Item1, Tag = itemValue };
+            var item = new SoundyContextMenuItem { Text = speed.Item1, Tag = speed.Item2 };
             item.Click += (itemSender, _) => FsSpeed_Click(itemSender, new RoutedEventArgs());
             flyout.Items.Add(item);
         }

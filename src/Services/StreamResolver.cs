@@ -157,9 +157,9 @@ namespace SoundyNative.Services
             {
                 // External track with a resolved direct URL: SoundCloud HLS goes back through
                 // the server (the client cannot parse HLS); plain media files play directly.
-                var sc2 = raw.Contains(".m3u8", StringComparison.OrdinalIgnoreCase)
+                var isSoundCloudStream = raw.Contains(".m3u8", StringComparison.OrdinalIgnoreCase)
                           || raw.Contains("soundcloud.com/", StringComparison.OrdinalIgnoreCase);
-                if (sc2) return new ResolvedStream(ServerSoundCloudByUrl(raw), false, true, DateTime.MaxValue);
+                if (isSoundCloudStream) return new ResolvedStream(ServerSoundCloudByUrl(raw), false, true, DateTime.MaxValue);
 
                 // Plain audio-file extensions.
                 if (Regex.IsMatch(raw, @"\.(mp3|m4a|aac|flac|ogg|opus|wav)(\?|$)", RegexOptions.IgnoreCase)
@@ -187,8 +187,7 @@ namespace SoundyNative.Services
             var lookup = _inFlight.GetOrAdd(key, _ => new Lazy<Task<ResolvedStream>>(() => LookupAsync(track, key)));
             // WaitAsync lets this caller stop waiting on cancellation without cancelling
             // the shared lookup for the other waiters.
-            var stream = await lookup.Value.WaitAsync(ct).ConfigureAwait(false);
-            return stream;
+            return await lookup.Value.WaitAsync(ct).ConfigureAwait(false);
         }
 
         /// <summary>The actual server/parser lookup, run at most once per track via the

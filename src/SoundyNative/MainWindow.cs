@@ -256,10 +256,10 @@ public sealed partial class MainWindow : Window
             {
                 wv.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 wv.CoreWebView2.Settings.AreDevToolsEnabled = false;
-                string text = Path.Combine(AppContext.BaseDirectory, "Assets", file);
-                if (File.Exists(text))
+                string assetPath = Path.Combine(AppContext.BaseDirectory, "Assets", file);
+                if (File.Exists(assetPath))
                 {
-                    wv.CoreWebView2.Navigate(new Uri(text).AbsoluteUri);
+                    wv.CoreWebView2.Navigate(new Uri(assetPath).AbsoluteUri);
                 }
             }
         }
@@ -277,10 +277,9 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-            string text = percent.ToString("F1", invariantCulture);
-            string text2 = JsonSerializer.Serialize(status);
-            string script = "if (window.updateProgress) window.updateProgress(" + text + ", " + text2 + ");";
+            string percentText = percent.ToString("F1", CultureInfo.InvariantCulture);
+            string statusJson = JsonSerializer.Serialize(status);
+            string script = "if (window.updateProgress) window.updateProgress(" + percentText + ", " + statusJson + ");";
             await _introWebView.ExecuteScriptAsync(script);
         }
         catch

@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
                 if (fe is DiscoverPage or LibraryPage or SettingsPage
                        or HistoryPage or ProfilePage)
                 {
-                    ((Microsoft.UI.Xaml.Controls.Page)(object)fe).NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
+                    ((Microsoft.UI.Xaml.Controls.Page)fe).NavigationCacheMode = Microsoft.UI.Xaml.Navigation.NavigationCacheMode.Required;
                 }
             }
         };

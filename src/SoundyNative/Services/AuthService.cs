@@ -106,8 +106,7 @@ public static class AuthService
         }
         if (Uri.TryCreate(path, UriKind.Absolute, out var uri))
         {
-            var scheme = uri.Scheme;
-            return scheme is "http" or "https" ? uri.AbsoluteUri : "";
+            return uri.Scheme is "http" or "https" ? uri.AbsoluteUri : "";
         }
         if (path.StartsWith("//", StringComparison.Ordinal)
             && Uri.TryCreate("https:" + path, UriKind.Absolute, out uri))
