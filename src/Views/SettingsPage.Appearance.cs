@@ -35,13 +35,13 @@ public sealed partial class SettingsPage : Page
     private async void CreateCustomStyle_Click(object sender, RoutedEventArgs e)
     {
         MyDialogs.PremiumContent pc = new("Создать стиль", "Придумайте название вашей темы") { MaxWidth = 400 };
-        RoseInput nameInput = new() { ThemeKey = "StylePresetName", Margin = new Thickness(0, 10, 0, 10) };
+        TextBox nameInput = new() { Name = "StylePresetName", PlaceholderText = "Название", Margin = new Thickness(0, 10, 0, 10) };
         pc.Add(nameInput);
 
         ContentDialog dlg = MyDialogs.CreatePremiumDialog(this.XamlRoot, pc, primaryText: "Создать");
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
 
-        string name = nameInput.Rose?.Text?.Trim() ?? "";
+        string name = nameInput.Text?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(name)) return;
 
         var settings = SettingsService.Settings;

@@ -35,25 +35,6 @@ public static class MyDialogs
     };
 }
 
-/// <summary>Поле ввода в оформлении диалогов; <see cref="Rose"/> — сам TextBox.</summary>
-public sealed class RoseInput : ContentControl
-{
-    public RoseInput()
-    {
-        HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        Content = Rose;
-    }
-
-    public TextBox? Rose { get; } = new() { PlaceholderText = "Название" };
-
-    /// <summary>Ключ поля; им же назван TextBox.</summary>
-    public string ThemeKey
-    {
-        get => Rose!.Name;
-        set => Rose!.Name = value;
-    }
-}
-
 public static class ServicesPage
 {
     public const string SoundyCommunityUrl = "https://music-app.example/community";
