@@ -41,17 +41,11 @@ public static class PlaylistService
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"PlaylistService.Load failed: {ex}");
+            // Только существующий файл мог не прочитаться: копия сохраняет его до следующей записи.
+            App.AppLog("PlaylistService.Load failed: " + ex.Message);
             _playlists = new();
-            try
-            {
-                if (File.Exists(StoragePath))
-                    File.Copy(StoragePath, StoragePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true);
-            }
-            catch (Exception copyEx)
-            {
-                System.Diagnostics.Debug.WriteLine($"PlaylistService.Load backup failed: {copyEx}");
-            }
+            try { File.Copy(StoragePath, StoragePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true); }
+            catch (Exception copyEx) { App.AppLog("PlaylistService.Load backup failed: " + copyEx.Message); }
         }
         PlaylistsChanged?.Invoke();
     }
