@@ -517,12 +517,14 @@ public static class WaveService
         var seenWave = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var byArtist = new Dictionary<string, List<SoundyNative.Models.Track>>(StringComparer.OrdinalIgnoreCase);
 
+        var nothingPlayed = new HashSet<string>();
+
         void AddCandidate(SoundyNative.Models.Track t, string seedArt, bool allowPlayed = false)
         {
             if (!ShouldKeepTrack(t,
-                    allowPlayed ? new HashSet<string>() : playedIds,
-                    allowPlayed ? new HashSet<string>() : playedTitles,
-                    allowPlayed ? new HashSet<string>() : playedArtistTitles))
+                    allowPlayed ? nothingPlayed : playedIds,
+                    allowPlayed ? nothingPlayed : playedTitles,
+                    allowPlayed ? nothingPlayed : playedArtistTitles))
                 return;
 
             string normArtist = NormalizeKey(t.Artist);
