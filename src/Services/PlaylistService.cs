@@ -41,7 +41,7 @@ public static class PlaylistService
         }
         catch (Exception ex)
         {
-            // Только существующий файл мог не прочитаться: копия сохраняет его до следующей записи.
+            // Only an existing file can fail to read: keep a copy of it before the next save overwrites it.
             App.AppLog("PlaylistService.Load failed: " + ex.Message);
             _playlists = new();
             try { File.Copy(StoragePath, StoragePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true); }
